@@ -1,0 +1,301 @@
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.Dynamic;
+using System.Linq;
+using System.Reflection;
+using System.Runtime.CompilerServices;
+using Microsoft.CSharp.RuntimeBinder;
+using Binder = Microsoft.CSharp.RuntimeBinder.Binder;
+
+namespace Universal.Common.Reflection.Extensions
+{
+    public static class ObjectExtensions
+    {
+        /// <summary>
+        /// Entries are weakly keyed, so an object's custom properties are dropped once that object
+        /// is collected; this table never keeps the owner alive.
+        /// </summary>
+        public static readonly ConditionalWeakTable<object, object> CustomPropertyTable = new ConditionalWeakTable<object, object>();
+
+        /// <summary>
+        /// Binds the calling Object with the Object given with the identical members of the Instance given
+        /// </summary>
+        /// <param name="tObject">The Calling Object, which get's changed</param>
+        /// <param name="object">The Other Object, from which the identical members get's it values</param>
+       
+        public static void Bind(this object tObject, object @object)
+        {
+            // When the target is a generic collection and the source is enumerable, the whole
+            // target is refilled item by item and no member-by-member copy happens.
+            if (TypeExtensions.IsGenericCollection(tObject.GetType()) && TypeExtensions.IsEnumerable(@object.GetType()))
+            {
+                BindCollection(tObject, (IEnumerable)@object);
+                return;
+            }
+
+            FieldInfo[] baseFields = tObject.GetType().GetFields();
+            FieldInfo[] targetFields = @object.GetType().GetFields();
+
+            // Only settable, non-indexed properties of the target are written; every public
+            // property of the source may be read.
+            PropertyInfo[] baseProperties = tObject.GetType().GetProperties().Where(x => x.SetMethod != null && !x.GetIndexParameters().Any()).ToArray();
+            PropertyInfo[] targetProperties = @object.GetType().GetProperties();
+
+            foreach (FieldInfo baseField in baseFields)
+            {
+                // Match on name and an implicitly castable type; a field on the source wins over a
+                // property with the same name.
+                var fieldCheck = targetFields.Where(targetField => targetField.Name == baseField.Name && targetField.FieldType.IsImplicitlyCastableTo(baseField.FieldType));
+                var propertyCheck = targetProperties.Where(targetProperty => targetProperty.Name == baseField.Name && targetProperty.PropertyType.IsImplicitlyCastableTo(baseField.FieldType));
+
+                if (fieldCheck.Any())
+                {
+                    baseField.SetValue(tObject, fieldCheck.First().GetValue(@object));
+                }
+                else if (propertyCheck.Any())
+                {
+                    baseField.SetValue(tObject, propertyCheck.First().GetValue(@object));
+                }else
+                {
+                    // With no direct match, the source member is read by name through the C#
+                    // runtime binder, so dynamic objects such as ExpandoObject can supply the
+                    // value too.
+                    bool success = false;
+
+                    //Bind Member of Object
+                    try
+                    {
+                        var memberSite = CallSite<Func<CallSite, object, object>>.Create(Binder.GetMember(CSharpBinderFlags.None, baseField.Name, @object.GetType(), new[] { CSharpArgumentInfo.Create(CSharpArgumentInfoFlags.None, null) }));
+                        var Member = memberSite.Target.Invoke(memberSite, @object);
+                        // A null member leaves success false, so the field falls through to the
+                        // collection or nested-object steps below.
+                        if (Member != null && Member.GetType().IsCastableTo(baseField.FieldType))
+                        {
+                            if (Member.GetType().IsImplicitlyCastableTo(baseField.FieldType))
+                            {
+                                baseField.SetValue(tObject, Member);
+                            }
+                            else
+                            {
+                                // Values that are castable but not implicitly castable are
+                                // converted with Convert.ChangeType, which throws for types that
+                                // do not implement IConvertible.
+                                baseField.SetValue(tObject, Convert.ChangeType(Member, baseField.FieldType));
+                            }
+                            success = true;
+                        }
+                    }
+                    catch (RuntimeBinderException) { }
+
+                    if (!success)
+                    {
+                        //Bind Collection
+                        if (baseField.FieldType.IsGenericCollection())
+                        {
+                            fieldCheck = targetFields.Where(x => x.Name == baseField.Name && x.FieldType.IsEnumerable());
+                            propertyCheck = targetProperties.Where(x => x.Name == baseField.Name && x.PropertyType.IsEnumerable());
+
+                            if (fieldCheck.Any())
+                            {
+                                // The existing collection in the target field is cleared and
+                                // refilled in place, never replaced, so a null field here fails.
+                                ObjectExtensions.BindCollection(baseField.GetValue(tObject), (IEnumerable)fieldCheck.First().GetValue(@object));
+                            }
+                            else if (propertyCheck.Any()) {
+
+                                ObjectExtensions.BindCollection(baseField.GetValue(tObject), (IEnumerable)propertyCheck.First().GetValue(@object));
+                            }
+                        }
+                        else if (!(baseField.FieldType.IsPrimitive) && !(baseField.FieldType.Equals(typeof(string))))
+                        {
+                            //Bind Object
+                            fieldCheck = targetFields.Where(x => x.Name == baseField.Name);
+                            propertyCheck = targetProperties.Where(x => x.Name == baseField.Name);
+
+                            if (fieldCheck.Any())
+                            {
+                                ObjectExtensions.Bind(baseField.GetValue(tObject), fieldCheck.First().GetValue(@object));
+                            }
+                            else if (propertyCheck.Any()) {
+
+                                ObjectExtensions.Bind(baseField.GetValue(tObject), propertyCheck.First().GetValue(@object));
+                            }
+                        }
+                    }
+                }
+            }
+
+            foreach (PropertyInfo baseProperty in baseProperties)
+            {
+                // For properties the order is reversed: a source property wins over a source field
+                // of the same name.
+                var propertyCheck = targetProperties.Where(targetProperty => baseProperty.Name == targetProperty.Name && targetProperty.PropertyType.IsImplicitlyCastableTo(baseProperty.PropertyType) && baseProperty.GetIndexParameters().Count() == 0);
+                var fieldCheck = targetFields.Where(targetField => baseProperty.Name == targetField.Name && targetField.FieldType.IsImplicitlyCastableTo(baseProperty.PropertyType));
+
+                if (propertyCheck.Any())
+                {
+                    baseProperty.SetValue(tObject, propertyCheck.First().GetValue(@object));
+                }
+                else if (fieldCheck.Any())
+                {
+                    baseProperty.SetValue(tObject, fieldCheck.First().GetValue(@object));
+                }
+                else
+                {
+                    bool success = false;
+                    //Bind member of Object
+                    try
+                    {
+                        var memberSite = CallSite<Func<CallSite, object, object>>.Create(Binder.GetMember(CSharpBinderFlags.None, baseProperty.Name, @object.GetType(), new[] { CSharpArgumentInfo.Create(CSharpArgumentInfoFlags.None, null) }));
+                        var Member = memberSite.Target.Invoke(memberSite, @object);
+                        if (Member != null && Member.GetType().IsCastableTo(baseProperty.PropertyType))
+                        {
+                            if (Member.GetType().IsImplicitlyCastableTo(baseProperty.PropertyType))
+                            {
+                                baseProperty.SetValue(tObject, Member);
+                            }
+                            else
+                            {
+                                baseProperty.SetValue(tObject, Convert.ChangeType(Member, baseProperty.PropertyType));
+                            }
+                            success = true;
+                        }
+                    }
+                    catch (RuntimeBinderException) { }
+
+                    if (!success)
+                    {
+                        //Bind Collection
+                        if (baseProperty.PropertyType.IsGenericCollection())
+                        {
+                            propertyCheck = targetProperties.Where(x => x.Name == baseProperty.Name && x.PropertyType.IsEnumerable());
+                            fieldCheck = targetFields.Where(x => x.Name == baseProperty.Name && x.FieldType.IsEnumerable());
+
+                            if (propertyCheck.Any())
+                            {
+                                ObjectExtensions.BindCollection(baseProperty.GetValue(tObject), (IEnumerable)propertyCheck.First().GetValue(@object));
+                            }
+                            else if (fieldCheck.Any()) {
+
+                                ObjectExtensions.BindCollection(baseProperty.GetValue(tObject), (IEnumerable)fieldCheck.First().GetValue(@object));
+                            }
+                        }//Bind Object
+                        else if (!(baseProperty.PropertyType.IsPrimitive) && !(baseProperty.PropertyType.Equals(typeof(string))))
+                        {
+                            propertyCheck = targetProperties.Where(x => x.Name == baseProperty.Name);
+                            fieldCheck = targetFields.Where(x => x.Name == baseProperty.Name);
+
+                            if (propertyCheck.Any())
+                            {
+                                ObjectExtensions.Bind(baseProperty.GetValue(tObject), propertyCheck.First().GetValue(@object));
+                            }
+                            else if (fieldCheck.Any()) {
+
+                                ObjectExtensions.Bind(baseProperty.GetValue(tObject), fieldCheck.First().GetValue(@object));
+                            }
+                        }
+                    }
+                }
+            }
+        }
+
+
+        /// <summary>
+        /// ICollection is dynamic so Clear and Add are found by reflection on the runtime type;
+        /// items are new instances of the element type, each bound from one source item.
+        /// </summary>
+        public static void BindCollection(dynamic ICollection, System.Collections.IEnumerable other)
+        {
+            // The target is emptied first, so an empty source leaves an empty collection.
+            ICollection.GetType().GetMethod("Clear").Invoke(ICollection, null);
+
+            foreach (var other_Item in other)
+            {
+                // The element type needs a public parameterless constructor, or Activator throws.
+                var newObject = Activator.CreateInstance(TypeExtensions.GetGenericEnumerableType(ICollection.GetType()));
+
+                ObjectExtensions.Bind(newObject, other_Item);
+
+                ICollection.GetType().GetMethod("Add").Invoke(ICollection, new object[]
+                                                                       {
+                                                                           newObject
+                                                                       });
+            }
+        }
+
+        /// <summary>
+        /// Typed overload with the same rule: clear, then add one freshly created T per source
+        /// item, bound from that item.
+        /// </summary>
+        public static void BindCollection<T>(this ICollection<T> ICollection, System.Collections.IEnumerable other)
+        {
+            ICollection.Clear();
+
+            foreach (var other_Item in other)
+            {
+                // For a value type T, the boxed copy passed to Bind is the one changed, so the
+                // added item keeps its default values.
+                var newItem = (T)Activator.CreateInstance(typeof(T));
+                Bind(newItem, other_Item); 
+                ICollection.Add(newItem);
+            }
+        }
+
+        /// <summary>
+        /// Binds the calling Object with the Object given with the identical members of the Instance given
+        /// </summary>
+        /// <param name="object">The Calling Object, which get's changed</param>
+        /// <param name="other">The Other Object, from which the identical members get's it values</param>
+        
+        public static void BindFrom(this object @object, object other)
+        {
+            Extensions.ObjectExtensions.Bind(@object, other);
+        }
+
+        /// <summary>
+        /// Binds the calling object to the target, with the identical members of the Instance given
+        /// </summary>
+        /// <param name="object">The Object, from which the identical members get's it values</param>
+        /// <param name="target">The Target Object, which get's changed</param>
+        
+        public static void BindTo(this object @object, object target)
+        {
+            // Same as Bind with the arguments swapped: the argument receives values from the
+            // calling object.
+            Extensions.ObjectExtensions.Bind(target, @object);
+        }
+
+        /// <summary>
+        /// Returns the same ExpandoObject for the same instance on every call, created on the first
+        /// request.
+        /// </summary>
+        public static dynamic GetCustomProperties(this object @object)
+        {
+            object value;
+
+            if (CustomPropertyTable.TryGetValue(@object, out value))
+                return value;
+
+            value = new ExpandoObject();
+            // Add throws if another thread has added the key since TryGetValue; the table itself
+            // is safe to share between threads.
+            CustomPropertyTable.Add(@object, value);
+            return value;
+        }
+
+        public static T GetCustomProperties<T>(this object @object) where T : class
+        {
+            object value;
+
+            // If a value of another type was stored first, for example an ExpandoObject from the
+            // non-generic overload, this cast throws InvalidCastException.
+            if (CustomPropertyTable.TryGetValue(@object, out value))
+                return (T)value;
+
+            value = Activator.CreateInstance<T>();
+            CustomPropertyTable.Add(@object, value);
+            return (T)value;
+        }
+    }
+}
