@@ -49,7 +49,7 @@ namespace Universal.Common.Extensions
         /// <summary>
         /// Converts the UInt64 to a BitSequence, starting with the least significant byte (custom length).
         /// </summary>
-        public static BitSequence ToBitSequence(this uint @ulong, int length)
+        public static BitSequence ToBitSequence(this ulong @ulong, int length)
         {
             var bitSequence = @ulong.ToBitSequence();
 

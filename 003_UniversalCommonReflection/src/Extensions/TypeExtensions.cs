@@ -223,12 +223,13 @@ namespace Universal.Common.Reflection.Extensions
                     // value types, due to variations in how numeric values are cast to each other
                     // in different context-cases. As such, we will dynamically invoke the expression.
 
-                    Expression<Func<bool>> attemptExplicitCastMethod = () => AttemptImplicitCast<object, object>();
+                    Expression<Action> attemptExplicitCastMethod = () => AttemptExplicitCast<object, object>();
                     // The generic definition is taken from the expression tree and closed over
-                    // (from, to), so the binder sees the real static types. The method closed here
-                    // is AttemptImplicitCast, not AttemptExplicitCast.
+                    // (from, to), so the binder sees the real static types. It returns only when
+                    // the explicit cast binds.
                     var attemptExplicitCastGenericMethod = (attemptExplicitCastMethod.Body as MethodCallExpression).Method.GetGenericMethodDefinition().MakeGenericMethod(from, to);
-                    isCastable = (bool) attemptExplicitCastGenericMethod.Invoke(null, new object[0]);
+                    attemptExplicitCastGenericMethod.Invoke(null, new object[0]);
+                    isCastable = true;
                 }
                 catch
                 {

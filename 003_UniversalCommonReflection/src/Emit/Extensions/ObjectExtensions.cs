@@ -113,7 +113,7 @@ namespace Universal.Common.Reflection.Emit.Extensions
                     getIL.Emit(OpCodes.Ldfld, fieldBuilder);
                     // Callvirt is emitted even for value-type or static targets, since no boxing
                     // or static check is done.
-                    getIL.EmitCall(OpCodes.Callvirt, objectProperty.GetGetMethod(), Type.EmptyTypes);
+                    getIL.EmitCall(OpCodes.Callvirt, objectProperty.GetGetMethod(), null);
                     getIL.Emit(OpCodes.Ret);
 
                     propertyBuilder.SetGetMethod(getMethodBuilder);
@@ -131,7 +131,7 @@ namespace Universal.Common.Reflection.Emit.Extensions
                     setIL.Emit(OpCodes.Ldarg_0);
                     setIL.Emit(OpCodes.Ldfld, fieldBuilder);
                     setIL.Emit(OpCodes.Ldarg_1);
-                    setIL.EmitCall(OpCodes.Callvirt, objectProperty.GetSetMethod(), Type.EmptyTypes);
+                    setIL.EmitCall(OpCodes.Callvirt, objectProperty.GetSetMethod(), null);
                     setIL.Emit(OpCodes.Ret);
 
                     propertyBuilder.SetSetMethod(setMethodBuilder);
@@ -160,7 +160,7 @@ namespace Universal.Common.Reflection.Emit.Extensions
                     methodIL.Emit(OpCodes.Ldarg, (short) (i + 1));
                 }
 
-                methodIL.EmitCall(OpCodes.Callvirt, objectMethod, Type.EmptyTypes);
+                methodIL.EmitCall(OpCodes.Callvirt, objectMethod, null);
                 methodIL.Emit(OpCodes.Ret);
 
                 if (interfaceMethod != null)
@@ -191,7 +191,7 @@ namespace Universal.Common.Reflection.Emit.Extensions
                     methodIL.Emit(OpCodes.Ldarg_0);
                     methodIL.Emit(OpCodes.Ldfld, fieldBuilder);
                     methodIL.Emit(OpCodes.Ldarg_1);
-                    methodIL.EmitCall(OpCodes.Callvirt, objectEvent.GetAddMethod(), Type.EmptyTypes);
+                    methodIL.EmitCall(OpCodes.Callvirt, objectEvent.GetAddMethod(), null);
                     methodIL.Emit(OpCodes.Ret);
 
                     eventBuilder.SetAddOnMethod(setMethodBuilder);
@@ -213,7 +213,7 @@ namespace Universal.Common.Reflection.Emit.Extensions
                     methodIL.Emit(OpCodes.Ldarg_0);
                     methodIL.Emit(OpCodes.Ldfld, fieldBuilder);
                     methodIL.Emit(OpCodes.Ldarg_1);
-                    methodIL.EmitCall(OpCodes.Callvirt, objectEvent.GetRemoveMethod(), Type.EmptyTypes);
+                    methodIL.EmitCall(OpCodes.Callvirt, objectEvent.GetRemoveMethod(), null);
                     methodIL.Emit(OpCodes.Ret);
 
                     eventBuilder.SetRemoveOnMethod(setMethodBuilder);

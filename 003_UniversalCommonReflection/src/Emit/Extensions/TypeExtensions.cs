@@ -93,12 +93,12 @@ namespace Universal.Common.Reflection.Emit.Extensions
                     getHashCodeIL.Emit(OpCodes.Ldflda, fBuilder);
                     // Value-type fields are called through their address with Call, so the value
                     // is not boxed.
-                    getHashCodeIL.EmitCall(OpCodes.Call, fBuilder.FieldType.GetMethod("GetHashCode", Type.EmptyTypes), Type.EmptyTypes);
+                    getHashCodeIL.EmitCall(OpCodes.Call, fBuilder.FieldType.GetMethod("GetHashCode", Type.EmptyTypes), null);
                 }
                 else
                 {
                     getHashCodeIL.Emit(OpCodes.Ldfld, fBuilder);
-                    getHashCodeIL.EmitCall(OpCodes.Callvirt, fBuilder.FieldType.GetMethod("GetHashCode", Type.EmptyTypes), Type.EmptyTypes);
+                    getHashCodeIL.EmitCall(OpCodes.Callvirt, fBuilder.FieldType.GetMethod("GetHashCode", Type.EmptyTypes), null);
                 }
                 getHashCodeIL.Emit(OpCodes.Br_S, hashMergeLabel);
                 getHashCodeIL.MarkLabel(nullLabel);
