@@ -24,7 +24,7 @@ namespace FaceLog
     {
         
         FaceLogFragment m_cbf;
-        public static List<FailData> fds;
+        public static List<FailData> fds = new List<FailData>();
         public static string m_szUnique = "";
         public Comms(FaceLogFragment cbf)
         {
