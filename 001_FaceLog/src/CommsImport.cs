@@ -342,7 +342,7 @@ public class CommsImport
 			StreamReader reader = null;
 			try
 			{
-				string url1 = "https://ftp1.registration.example/RegistrationService/Customer.asmx/GetTabletSetupEx?ID=" + szCode;
+				string url1 = PreferenceManager.GetDefaultSharedPreferences(m_cbf.Activity.ApplicationContext).GetString("RegistrationServer", "https://ftp1.registration.example") + "/RegistrationService/Customer.asmx/GetTabletSetupEx?ID=" + szCode;
 
 				// Create a new 'WebRequest' Object to the mentioned URL.
 				int index = url1.IndexOf('?');

@@ -229,7 +229,7 @@ namespace Android.App
             Android.Speech.SpeechRecognizer.Listening = null;
             s_queue = new BlockingCollection<Action>();
             s_thread = new Thread(Loop) { IsBackground = true, Name = "main" };
-            s_thread.Start();
+            s_thread.Start(s_queue);
         }
 
         /// <summary>Creates the activity marked MainLauncher and runs its OnCreate.</summary>
@@ -272,7 +272,19 @@ namespace Android.App
 
         public static void Post(Action action)
         {
-            s_queue.TryAdd(action);
+            Post(s_queue, action);
+        }
+
+        /// <summary>Work for a main thread that has ended is dropped.</summary>
+        private static void Post(BlockingCollection<Action> queue, Action action)
+        {
+            try
+            {
+                queue.Add(action);
+            }
+            catch (InvalidOperationException)
+            {
+            }
         }
 
         /// <summary>The microphone hears the words; false when no recognizer is listening.</summary>
@@ -315,10 +327,10 @@ namespace Android.App
             Post(() => fragment.OnRequestPermissionsResult(requestCode, permissions, results));
         }
 
-        private static void Loop()
+        private static void Loop(object queue)
         {
-            SynchronizationContext.SetSynchronizationContext(new MainThreadContext());
-            foreach (var action in s_queue.GetConsumingEnumerable())
+            SynchronizationContext.SetSynchronizationContext(new MainThreadContext((BlockingCollection<Action>)queue));
+            foreach (var action in ((BlockingCollection<Action>)queue).GetConsumingEnumerable())
             {
                 try
                 {
@@ -331,11 +343,19 @@ namespace Android.App
             }
         }
 
+        /// <summary>Sends await continuations back to the main thread they started on.</summary>
         private class MainThreadContext : SynchronizationContext
         {
+            private readonly BlockingCollection<Action> m_queue;
+
+            public MainThreadContext(BlockingCollection<Action> queue)
+            {
+                m_queue = queue;
+            }
+
             public override void Post(SendOrPostCallback d, object state)
             {
-                ActivityThread.Post(() => d(state));
+                ActivityThread.Post(m_queue, () => d(state));
             }
 
             public override SynchronizationContext CreateCopy()

@@ -56,6 +56,26 @@ namespace UnitTests
             }
         }
 
+        /// <summary>Shows the screen until it holds the text (background work has run); returns that screen.</summary>
+        public string Until(string szExpected)
+        {
+            string szScreen = "";
+            for (var start = DateTime.Now; DateTime.Now - start < TimeSpan.FromSeconds(20); System.Threading.Thread.Sleep(100))
+            {
+                szScreen = Do("show");
+                if (szScreen.Contains(szExpected))
+                    return szScreen;
+            }
+            throw new Xunit.Sdk.XunitException("Not shown: " + szExpected + "\n" + szScreen);
+        }
+
+        /// <summary>Waits until the speech recognizer listens; saying nothing only makes it listen again.</summary>
+        public void UntilListening()
+        {
+            for (var start = DateTime.Now; Do("say").Contains("Nobody is listening."); System.Threading.Thread.Sleep(100))
+                Assert.True(DateTime.Now - start < TimeSpan.FromSeconds(20), "Speech never started.");
+        }
+
         public string Line(string szId)
         {
             return Do("show").Split('\n').Single(line => line.StartsWith(szId + " ")).Trim();
@@ -146,7 +166,7 @@ namespace UnitTests
             using (var app = new RunningApp().StartAllowed(("SpeechInterpretation", "1"), ("PIN", "123")))
             {
                 Assert.Contains("Nobody is listening.", app.Do("say one"));
-                app.Do("wait 1.5");
+                app.UntilListening();
                 Assert.Contains("Toast: one two three", app.Do("say one two three"));
                 Assert.Contains("\"123\"", app.Line("txtNumber"));
                 app.Do("say delete");
