@@ -30,11 +30,9 @@ namespace Android.App
     public class Application : Context
     {
         private static readonly XNamespace s_android = "http://schemas.android.com/apk/res/android";
-        private readonly Resources m_resources;
-
         internal Application(Assembly app)
         {
-            m_resources = new Resources(app);
+            AppResources = new Resources(app);
             var manifest = XDocument.Load(Path.Combine(Path.GetDirectoryName(app.Location), "Properties", "AndroidManifest.xml")).Root;
             PackageName = (string)manifest.Attribute("package");
             DeclaredPermissions = manifest.Elements("uses-permission").Select(e => (string)e.Attribute(s_android + "name")).ToList();
@@ -45,7 +43,7 @@ namespace Android.App
 
         public override Context ApplicationContext => this;
         public string PackageName { get; }
-        internal new Resources Resources => m_resources;
+        internal Resources AppResources { get; }
         internal List<string> DeclaredPermissions { get; }
         internal Assembly Assembly { get; }
     }
@@ -65,11 +63,6 @@ namespace Android.App
             return m_content.FindViewById<T>(id);
         }
 
-        public void RunOnUiThread(Action action)
-        {
-            ActivityThread.Post(action);
-        }
-
         public void Finish()
         {
             IsFinishing = true;
@@ -87,11 +80,9 @@ namespace Android.App
     {
         public Dialog(Context context)
         {
-            Context = context;
             Content = new LinearLayout(context);
         }
 
-        public Context Context { get; }
         internal ViewGroup Content { get; }
 
         public void Show()

@@ -55,7 +55,7 @@ namespace Android.Content
     {
         public virtual Context ApplicationContext => Application.Context;
 
-        public Resources Resources => Application.Context.Resources;
+        public Resources Resources => Application.Context.AppResources;
 
         public string GetString(int resId)
         {
@@ -75,10 +75,7 @@ namespace Android.Content
 
         public Intent(string action)
         {
-            Action = action;
         }
-
-        public string Action { get; }
 
         public Intent PutExtra(string name, object value)
         {

@@ -41,11 +41,6 @@ namespace Android.Graphics
             throw new ArgumentException("Unknown color");
         }
 
-        public int ToArgb()
-        {
-            return unchecked((int)m_argb);
-        }
-
         public override string ToString()
         {
             return "#" + m_argb.ToString("X8");

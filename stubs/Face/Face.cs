@@ -12,10 +12,7 @@ namespace Microsoft.Azure.CognitiveServices.Vision.Face
     {
         public ApiKeyServiceClientCredentials(string subscriptionKey)
         {
-            SubscriptionKey = subscriptionKey;
         }
-
-        public string SubscriptionKey { get; }
     }
 
     public class FaceClient : IDisposable
@@ -50,7 +47,7 @@ namespace Microsoft.Azure.CognitiveServices.Vision.Face
             {
                 if (!s_groups.TryAdd((m_client.Endpoint, personGroupId), TrainingStatusType.Nonstarted))
                 {
-                    throw new APIErrorException("Person group '" + personGroupId + "' already exists.", "PersonGroupExists");
+                    throw new APIErrorException("Person group '" + personGroupId + "' already exists.");
                 }
             }
             return Task.CompletedTask;
@@ -78,7 +75,7 @@ namespace Microsoft.Azure.CognitiveServices.Vision.Face
         {
             if (!s_groups.TryGetValue((m_client.Endpoint, personGroupId), out TrainingStatusType status))
             {
-                throw new APIErrorException("Person group '" + personGroupId + "' is not found.", "PersonGroupNotFound");
+                throw new APIErrorException("Person group '" + personGroupId + "' is not found.");
             }
             return status;
         }
@@ -107,15 +104,14 @@ namespace Microsoft.Azure.CognitiveServices.Vision.Face.Models
 
     public class Error
     {
-        public string Code { get; set; }
         public string Message { get; set; }
     }
 
     public class APIErrorException : Exception
     {
-        public APIErrorException(string message, string code) : base(message)
+        public APIErrorException(string message) : base(message)
         {
-            Body = new APIError { Error = new Error { Code = code, Message = message } };
+            Body = new APIError { Error = new Error { Message = message } };
         }
 
         public APIError Body { get; }
