@@ -13,6 +13,8 @@ namespace Device
 {
     public class Phone
     {
+        /// <summary>The dialog buttons by name, in the order of AlertDialog.GetButton's -1, -2, -3.</summary>
+        private static readonly string[] s_buttons = { "positive", "negative", "neutral" };
         private readonly TextWriter m_output;
 
         public Phone(string szDataDirectory, TextWriter output)
@@ -71,8 +73,8 @@ namespace Device
                 case "show":
                     Print(Show());
                     break;
-                case "tap" when words.Length == 2 && new[] { "positive", "negative", "neutral" }.Contains(words[1]):
-                    var button = dialog?.GetButton(-1 - Array.IndexOf(new[] { "positive", "negative", "neutral" }, words[1]));
+                case "tap" when words.Length == 2 && s_buttons.Contains(words[1]):
+                    var button = dialog?.GetButton(-1 - Array.IndexOf(s_buttons, words[1]));
                     if (button == null)
                         Print("No dialog with a " + words[1] + " button is open.");
                     else
@@ -126,7 +128,7 @@ namespace Device
                 {
                     var button = dialog.GetButton(which);
                     if (button != null)
-                        text.AppendLine("  " + new[] { "positive", "negative", "neutral" }[-which - 1] + " \"" + button.Text + "\"");
+                        text.AppendLine("  " + s_buttons[-which - 1] + " \"" + button.Text + "\"");
                 }
             }
             return text.ToString().TrimEnd();
