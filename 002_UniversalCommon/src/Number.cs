@@ -15,7 +15,7 @@ namespace Universal.Common
         static Dictionary<Tuple<Type, Type>, Type> ConversionMatrix = new Dictionary<Tuple<Type, Type>, Type>()
         {
             {new Tuple<Type,Type>(typeof(ushort),typeof(ushort)), typeof(ushort)},
-            {new Tuple<Type,Type>(typeof(ushort),typeof(short)), typeof(short)},
+            {new Tuple<Type,Type>(typeof(ushort),typeof(short)), typeof(int)},
             {new Tuple<Type,Type>(typeof(ushort),typeof(uint)), typeof(uint)},
             {new Tuple<Type,Type>(typeof(ushort),typeof(int)), typeof(int)},
             {new Tuple<Type,Type>(typeof(ushort),typeof(ulong)), typeof(ulong)},
@@ -24,9 +24,9 @@ namespace Universal.Common
             {new Tuple<Type,Type>(typeof(ushort),typeof(double)), typeof(double)},
             {new Tuple<Type,Type>(typeof(ushort),typeof(decimal)), typeof(decimal)},
 
-            {new Tuple<Type,Type>(typeof(short),typeof(ushort)), typeof(short)},
+            {new Tuple<Type,Type>(typeof(short),typeof(ushort)), typeof(int)},
             {new Tuple<Type,Type>(typeof(short),typeof(short)), typeof(short)},
-            {new Tuple<Type,Type>(typeof(short),typeof(uint)), typeof(int)},
+            {new Tuple<Type,Type>(typeof(short),typeof(uint)), typeof(long)},
             {new Tuple<Type,Type>(typeof(short),typeof(int)), typeof(int)},
             {new Tuple<Type,Type>(typeof(short),typeof(ulong)), typeof(long)},
             {new Tuple<Type,Type>(typeof(short),typeof(long)), typeof(long)},
@@ -35,9 +35,9 @@ namespace Universal.Common
             {new Tuple<Type,Type>(typeof(short),typeof(decimal)), typeof(decimal)},
 
             {new Tuple<Type,Type>(typeof(uint),typeof(ushort)), typeof(uint)},
-            {new Tuple<Type,Type>(typeof(uint),typeof(short)), typeof(int)},
+            {new Tuple<Type,Type>(typeof(uint),typeof(short)), typeof(long)},
             {new Tuple<Type,Type>(typeof(uint),typeof(uint)), typeof(uint)},
-            {new Tuple<Type,Type>(typeof(uint),typeof(int)), typeof(int)},
+            {new Tuple<Type,Type>(typeof(uint),typeof(int)), typeof(long)},
             {new Tuple<Type,Type>(typeof(uint),typeof(ulong)), typeof(ulong)},
             {new Tuple<Type,Type>(typeof(uint),typeof(long)), typeof(long)},
             {new Tuple<Type,Type>(typeof(uint),typeof(float)), typeof(float)},
@@ -46,7 +46,7 @@ namespace Universal.Common
 
             {new Tuple<Type,Type>(typeof(int),typeof(ushort)), typeof(int)},
             {new Tuple<Type,Type>(typeof(int),typeof(short)), typeof(int)},
-            {new Tuple<Type,Type>(typeof(int),typeof(uint)), typeof(int)},
+            {new Tuple<Type,Type>(typeof(int),typeof(uint)), typeof(long)},
             {new Tuple<Type,Type>(typeof(int),typeof(int)), typeof(int)},
             {new Tuple<Type,Type>(typeof(int),typeof(ulong)), typeof(long)},
             {new Tuple<Type,Type>(typeof(int),typeof(long)), typeof(long)},
@@ -767,8 +767,8 @@ namespace Universal.Common
             // Both operands' NumberType is read first, so an uninitialised operand throws
             // InvalidOperationException before the lookup. The table holds all 81 ordered pairs of
             // the nine types, so an initialised pair never misses. Tuple compares by value, so a
-            // freshly built key finds its entry. For example, short -1 + uint 5 maps to int, and
-            // both sides convert through Convert.ToInt32 to give int 4.
+            // freshly built key finds its entry. For example, short -1 + uint 5 maps to long, and
+            // both sides convert through Convert.ToInt64 to give long 4.
             var type = ConversionMatrix[new Tuple<Type, Type>(lhs.NumberType, rhs.NumberType)];
 
             if (type == typeof(ushort))
@@ -1184,16 +1184,17 @@ namespace Universal.Common
         /// <returns>An <see langword="int"/> that uniquely identifies this instance.</returns>
         public override int GetHashCode()
         {
-            // The hash comes from the stored field only, using that type's own GetHashCode.
-            if (this.IsUInt16) { return this.mUInt16.Value.GetHashCode(); }
-            else if (this.IsInt16) { return this.mInt16.Value.GetHashCode(); }
-            else if (this.IsUInt32) { return this.mUInt32.Value.GetHashCode(); }
-            else if (this.IsInt32) { return this.mInt32.Value.GetHashCode(); }
-            else if (this.IsUInt64) { return this.mUInt64.Value.GetHashCode(); }
-            else if (this.IsInt64) { return this.mInt64.Value.GetHashCode(); }
+            // The hash comes from the stored field converted to float, so numbers that Equals
+            // finds equal across types, such as int 1 and double 1.0, share it.
+            if (this.IsUInt16) { return ((float)this.mUInt16.Value).GetHashCode(); }
+            else if (this.IsInt16) { return ((float)this.mInt16.Value).GetHashCode(); }
+            else if (this.IsUInt32) { return ((float)this.mUInt32.Value).GetHashCode(); }
+            else if (this.IsInt32) { return ((float)this.mInt32.Value).GetHashCode(); }
+            else if (this.IsUInt64) { return ((float)this.mUInt64.Value).GetHashCode(); }
+            else if (this.IsInt64) { return ((float)this.mInt64.Value).GetHashCode(); }
             else if (this.IsSingle) { return this.mSingle.Value.GetHashCode(); }
-            else if (this.IsDouble) { return this.mDouble.Value.GetHashCode(); }
-            else if (this.IsDecimal) { return this.mDecimal.Value.GetHashCode(); }
+            else if (this.IsDouble) { return ((float)this.mDouble.Value).GetHashCode(); }
+            else if (this.IsDecimal) { return ((float)this.mDecimal.Value).GetHashCode(); }
             else
             {
                 // Reached only when no field is set, as in default(Number).

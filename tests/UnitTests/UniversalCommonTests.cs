@@ -12,8 +12,10 @@ namespace UnitTests
         public void MixedTypesPromoteThroughTheTable()
         {
             Number sum = new Number((short)-1) + new Number(5u);
-            Assert.Equal(typeof(int), sum.NumberType);
+            Assert.Equal(typeof(long), sum.NumberType);
             Assert.Equal(4, (int)sum);
+            Assert.Equal(39999, (int)(new Number((ushort)40000) + new Number((short)-1)));
+            Assert.Equal(3000000001L, (long)(new Number(3000000000u) + new Number(1)));
 
             Number quotient = new Number(7) / new Number(2.0f);
             Assert.Equal(typeof(float), quotient.NumberType);
@@ -45,6 +47,9 @@ namespace UnitTests
             Assert.False(new Number(1).Equals(null));
             Assert.False(new Number(1).Equals("1"));
             Assert.False(new Number(float.NaN) == new Number(float.NaN));
+            Assert.False(new Number(3000000000u).Equals(new Number(1)));
+            Assert.Contains(new Number(1.0), new System.Collections.Generic.HashSet<Number> { new Number(1), new Number(0.1f) });
+            Assert.Contains(new Number(0.1m), new System.Collections.Generic.HashSet<Number> { new Number(0.1f) });
         }
 
         [Fact]
@@ -101,6 +106,7 @@ namespace UnitTests
             Assert.Equal("101", Bits(5u.ToBitSequence(3)));
             Assert.Equal(0, 5u.ToBitSequence(0).Count);
             Assert.Equal("0000000101", Bits(5ul.ToBitSequence(10)));
+            Assert.Equal("1" + new string('0', 32), Bits((1ul << 32).ToBitSequence(33)));
             Assert.Equal(70, 5ul.ToBitSequence(70).Count);
             Assert.Equal(0, 5ul.ToBitSequence(-3).Count);
         }
