@@ -237,9 +237,11 @@ namespace Universal.Common.Reflection
             if (expression.Parameters.Count == 1)
             {
                 ParameterExpression parameter = expression.Parameters[0];
-                if (expression.Body.NodeType == ExpressionType.MemberAccess)
+                // A value-type member comes boxed in a Convert node, which is looked through.
+                Expression body = expression.Body.NodeType == ExpressionType.Convert ? ((UnaryExpression)expression.Body).Operand : expression.Body;
+                if (body.NodeType == ExpressionType.MemberAccess)
                 {
-                    MemberExpression memberExpression = (MemberExpression)expression.Body;
+                    MemberExpression memberExpression = (MemberExpression)body;
 
                     // A field is returned as it is. A property must be backed by an auto-property
                     // field, or the call throws.
@@ -703,11 +705,11 @@ namespace Universal.Common.Reflection
                 {
                     return Expression.Constant(expressionComponent.ExpressionString.Substring(1, expressionComponent.ExpressionString.Length - 2));
                 }
-                else if (expressionComponent.ExpressionString.All(x => "0123456789".Contains(x)))
+                else if (expressionComponent.ExpressionString.All(x => "-0123456789".Contains(x)))
                 {
                     return Expression.Constant(expressionComponent.ExpressionString.Parse<int>());
                 }
-                else if (expressionComponent.ExpressionString.All(x => "0123456789.".Contains(x)))
+                else if (expressionComponent.ExpressionString.All(x => "-0123456789.".Contains(x)))
                 {
                     return Expression.Constant(expressionComponent.ExpressionString.Parse<double>());
                 }

@@ -48,7 +48,8 @@ namespace Universal.Common.Reflection {
                 result = ((dynamic)functions.First()).DynamicInvoke(args);
             }
             else {
-                var functions2 = mDelegates.Where(function => binder.Name == function.Key.Name && function.Key.HasSameSignature(args.Select(arg => arg.GetType()).ToList())).Select(function => function.Value);
+                // A null argument has no type, so it matches no overload here.
+                var functions2 = mDelegates.Where(function => binder.Name == function.Key.Name && function.Key.HasSameSignature(args.Select(arg => arg?.GetType()).ToList())).Select(function => function.Value);
                 if(functions2.Count() == 0) {
                     result = null;
                     return false;

@@ -48,6 +48,43 @@ namespace UnitTests
     {
         public Item Main = new Item();
         public List<Item> Items { get; set; } = new List<Item>();
+        public Item Spare;
+        public Item Extra { get; set; }
+        public List<Item> More;
+        public List<string> Tags = new List<string>();
+        public List<long> Sizes = new List<long>();
+        public Point Corner;
+    }
+
+    public interface IRich : IShape
+    {
+        IShape Inner { get; set; }
+        DayOfWeek Day { get; set; }
+        Point Corner { get; set; }
+        int WriteOnly { set; }
+        T Echo<T>(T value);
+    }
+
+    public class RichShape : Shape, IRich
+    {
+        public IShape Inner { get; set; }
+        public DayOfWeek Day { get; set; }
+        public Point Corner { get; set; }
+        public int WriteOnly { set { } }
+        public T Echo<T>(T value) => value;
+    }
+
+    public interface IIndexed
+    {
+        int this[int index] { get; set; }
+        T Echo<T>(T value);
+    }
+
+    public class Indexed : IIndexed
+    {
+        private readonly int[] values = new int[2];
+        public int this[int index] { get => values[index]; set => values[index] = value; }
+        public T Echo<T>(T value) => value;
     }
 
     public class Constants
@@ -94,6 +131,7 @@ namespace UnitTests
         public void ResolveFieldsMapsMembersToStoringFields()
         {
             Assert.Equal(new[] { "Main" }, ExpressionUtility.ResolveFields<Basket>(x => x.Main).Select(f => f.Name));
+            Assert.Equal(new[] { "Count" }, ExpressionUtility.ResolveFields<Item>(x => x.Count).Select(f => f.Name));
             Assert.Equal(new[] { "<Label>k__BackingField" }, ExpressionUtility.ResolveFields<Item>(x => x.Label).Select(f => f.Name));
             Assert.Equal(new[] { "Price", "<Label>k__BackingField" }, ExpressionUtility.ResolveFields<Item>(x => new { x.Price, x.Label }).Select(f => f.Name));
 
@@ -130,6 +168,7 @@ namespace UnitTests
             Assert.Equal(3, mutable.Size);
             Assert.Throws<RuntimeBinderException>(() => mutable.Missing);
             Assert.Throws<RuntimeBinderException>(() => mutable.Describe(1.5));
+            Assert.Throws<RuntimeBinderException>(() => mutable.Describe(null));
         }
 
         [Fact]
@@ -166,6 +205,24 @@ namespace UnitTests
             Assert.Equal(new[] { "a", "b" }, basket.Items.Select(i => i.Label));
             Assert.Equal(5, basket.Items[1].Count);
 
+            basket.Bind(new
+            {
+                Main = (Shape)null,
+                Spare = new { Count = 3 },
+                Extra = new { Label = "extra" },
+                More = new[] { new { Count = 4 } },
+                Tags = new[] { "a", "b" },
+                Sizes = new[] { 1, 2 },
+                Corner = new { X = 6, Y = 7 }
+            });
+            Assert.Equal(2, basket.Main.Count);
+            Assert.Equal(3, basket.Spare.Count);
+            Assert.Equal("extra", basket.Extra.Label);
+            Assert.Equal(4, basket.More.Single().Count);
+            Assert.Equal(new[] { "a", "b" }, basket.Tags);
+            Assert.Equal(new[] { 1L, 2L }, basket.Sizes);
+            Assert.Equal(7, basket.Corner.Y);
+
             dynamic source = new ExpandoObject();
             source.Count = 7L;
             source.Label = "expando";
@@ -190,6 +247,10 @@ namespace UnitTests
             ICollection<Item> items = new List<Item> { new Item() };
             items.BindCollection(new[] { new { Label = "x" }, new { Label = "y" } });
             Assert.Equal(new[] { "x", "y" }, items.Select(i => i.Label));
+
+            ICollection<Point> points = new List<Point>();
+            points.BindCollection(new[] { new { X = 1, Y = 2 } });
+            Assert.Equal(2, points.Single().Y);
 
             var list = new List<Item>();
             list.Bind(new[] { new Item { Count = 3 } });
@@ -218,6 +279,7 @@ namespace UnitTests
         {
             Assert.Equal(new object[] { 42, "hi" }, typeof(Constants).GetConstants());
             Assert.Equal(new[] { 42 }, typeof(Constants).GetConstants<int>());
+            Assert.Equal(new[] { 42L }, typeof(Constants).GetConstants<long>());
             Assert.Equal(new[] { 0, 1 }, typeof(DayOfWeek).GetConstants<DayOfWeek>().Take(2).Select(d => (int)d));
 
             Assert.True(typeof(double).IsCastableTo(typeof(int)));
@@ -284,6 +346,12 @@ namespace UnitTests
             proxy.Name = "square";
             Assert.Equal("square", shape.Name);
             Assert.Throws<InvalidOperationException>(() => shape.As<Shape>());
+
+            IIndexed indexed = new Indexed().As<IIndexed>();
+            indexed[1] = 5;
+            Assert.Equal(5, indexed[1]);
+            Assert.Equal("a", indexed.Echo("a"));
+            Assert.Same(indexed.GetType(), new Indexed().As<IIndexed>().GetType());
         }
 
         [Fact]
@@ -297,6 +365,13 @@ namespace UnitTests
             Assert.Equal(3, shape.Width);
             Assert.Equal(4.GetHashCode() + "square".GetHashCode(), copy.GetHashCode());
             Assert.Throws<NotImplementedException>(() => copy.Area());
+
+            var rich = new RichShape { Width = 2, Inner = new Shape(), Day = DayOfWeek.Friday, Corner = new Point { X = 1 } };
+            IRich richCopy = rich.AsValueType<IRich>();
+            Assert.Equal(DayOfWeek.Friday, richCopy.Day);
+            Assert.Equal(unchecked(2 + rich.Inner.GetHashCode() + DayOfWeek.Friday.GetHashCode() + rich.Corner.GetHashCode()), richCopy.GetHashCode());
+            Assert.Throws<NotImplementedException>(() => richCopy.Area());
+            Assert.Throws<NotImplementedException>(() => richCopy.Echo(1));
 
             Assert.Throws<ArgumentNullException>(() => ((object)null).AsValueType<IShape>());
             Assert.Throws<InvalidOperationException>(() => new Item().AsValueType<IShape>());

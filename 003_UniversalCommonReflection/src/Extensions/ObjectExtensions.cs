@@ -99,12 +99,12 @@ namespace Universal.Common.Reflection.Extensions
                             if (fieldCheck.Any())
                             {
                                 // The existing collection in the target field is cleared and
-                                // refilled in place, never replaced, so a null field here fails.
-                                ObjectExtensions.BindCollection(baseField.GetValue(tObject), (IEnumerable)fieldCheck.First().GetValue(@object));
+                                // refilled in place; a null field is first given a new one.
+                                ObjectExtensions.BindMember(tObject, baseField, fieldCheck.First().GetValue(@object));
                             }
                             else if (propertyCheck.Any()) {
 
-                                ObjectExtensions.BindCollection(baseField.GetValue(tObject), (IEnumerable)propertyCheck.First().GetValue(@object));
+                                ObjectExtensions.BindMember(tObject, baseField, propertyCheck.First().GetValue(@object));
                             }
                         }
                         else if (!(baseField.FieldType.IsPrimitive) && !(baseField.FieldType.Equals(typeof(string))))
@@ -115,11 +115,11 @@ namespace Universal.Common.Reflection.Extensions
 
                             if (fieldCheck.Any())
                             {
-                                ObjectExtensions.Bind(baseField.GetValue(tObject), fieldCheck.First().GetValue(@object));
+                                ObjectExtensions.BindMember(tObject, baseField, fieldCheck.First().GetValue(@object));
                             }
                             else if (propertyCheck.Any()) {
 
-                                ObjectExtensions.Bind(baseField.GetValue(tObject), propertyCheck.First().GetValue(@object));
+                                ObjectExtensions.BindMember(tObject, baseField, propertyCheck.First().GetValue(@object));
                             }
                         }
                     }
@@ -174,11 +174,11 @@ namespace Universal.Common.Reflection.Extensions
 
                             if (propertyCheck.Any())
                             {
-                                ObjectExtensions.BindCollection(baseProperty.GetValue(tObject), (IEnumerable)propertyCheck.First().GetValue(@object));
+                                ObjectExtensions.BindMember(tObject, baseProperty, propertyCheck.First().GetValue(@object));
                             }
                             else if (fieldCheck.Any()) {
 
-                                ObjectExtensions.BindCollection(baseProperty.GetValue(tObject), (IEnumerable)fieldCheck.First().GetValue(@object));
+                                ObjectExtensions.BindMember(tObject, baseProperty, fieldCheck.First().GetValue(@object));
                             }
                         }//Bind Object
                         else if (!(baseProperty.PropertyType.IsPrimitive) && !(baseProperty.PropertyType.Equals(typeof(string))))
@@ -188,11 +188,11 @@ namespace Universal.Common.Reflection.Extensions
 
                             if (propertyCheck.Any())
                             {
-                                ObjectExtensions.Bind(baseProperty.GetValue(tObject), propertyCheck.First().GetValue(@object));
+                                ObjectExtensions.BindMember(tObject, baseProperty, propertyCheck.First().GetValue(@object));
                             }
                             else if (fieldCheck.Any()) {
 
-                                ObjectExtensions.Bind(baseProperty.GetValue(tObject), fieldCheck.First().GetValue(@object));
+                                ObjectExtensions.BindMember(tObject, baseProperty, fieldCheck.First().GetValue(@object));
                             }
                         }
                     }
@@ -202,8 +202,35 @@ namespace Universal.Common.Reflection.Extensions
 
 
         /// <summary>
+        /// Binds a nested object or collection member of the target from the source's value. A null
+        /// value leaves the member as it is; a null member is first given a new instance of its
+        /// type. The member is stored again afterwards, so a struct keeps what was bound into it.
+        /// </summary>
+        private static void BindMember(object tObject, MemberInfo member, object value)
+        {
+            if (value == null)
+                return;
+
+            FieldInfo field = member as FieldInfo;
+            PropertyInfo property = member as PropertyInfo;
+            Type memberType = field != null ? field.FieldType : property.PropertyType;
+            object memberValue = (field != null ? field.GetValue(tObject) : property.GetValue(tObject)) ?? Activator.CreateInstance(memberType);
+
+            if (memberType.IsGenericCollection())
+                ObjectExtensions.BindCollection(memberValue, (IEnumerable)value);
+            else
+                ObjectExtensions.Bind(memberValue, value);
+
+            if (field != null)
+                field.SetValue(tObject, memberValue);
+            else
+                property.SetValue(tObject, memberValue);
+        }
+
+        /// <summary>
         /// ICollection is dynamic so Clear and Add are found by reflection on the runtime type;
-        /// items are new instances of the element type, each bound from one source item.
+        /// items are new instances of the element type, each bound from one source item, except
+        /// that values such as strings and numbers are converted to the element type.
         /// </summary>
         public static void BindCollection(dynamic ICollection, System.Collections.IEnumerable other)
         {
@@ -212,10 +239,19 @@ namespace Universal.Common.Reflection.Extensions
 
             foreach (var other_Item in other)
             {
-                // The element type needs a public parameterless constructor, or Activator throws.
-                var newObject = Activator.CreateInstance(TypeExtensions.GetGenericEnumerableType(ICollection.GetType()));
+                Type elementType = TypeExtensions.GetGenericEnumerableType(ICollection.GetType());
+                object newObject;
+                if (typeof(IConvertible).IsAssignableFrom(elementType))
+                {
+                    newObject = Convert.ChangeType(other_Item, elementType);
+                }
+                else
+                {
+                    // The element type needs a public parameterless constructor, or Activator throws.
+                    newObject = Activator.CreateInstance(elementType);
 
-                ObjectExtensions.Bind(newObject, other_Item);
+                    ObjectExtensions.Bind(newObject, other_Item);
+                }
 
                 ICollection.GetType().GetMethod("Add").Invoke(ICollection, new object[]
                                                                        {
@@ -234,11 +270,19 @@ namespace Universal.Common.Reflection.Extensions
 
             foreach (var other_Item in other)
             {
-                // For a value type T, the boxed copy passed to Bind is the one changed, so the
-                // added item keeps its default values.
-                var newItem = (T)Activator.CreateInstance(typeof(T));
-                Bind(newItem, other_Item); 
-                ICollection.Add(newItem);
+                // The item stays boxed while Bind changes it, so a value type T keeps the bound
+                // values; strings, numbers and other convertible values are converted instead.
+                object newItem;
+                if (typeof(IConvertible).IsAssignableFrom(typeof(T)))
+                {
+                    newItem = Convert.ChangeType(other_Item, typeof(T));
+                }
+                else
+                {
+                    newItem = Activator.CreateInstance(typeof(T));
+                    Bind(newItem, other_Item); 
+                }
+                ICollection.Add((T)newItem);
             }
         }
 
@@ -278,9 +322,10 @@ namespace Universal.Common.Reflection.Extensions
                 return value;
 
             value = new ExpandoObject();
-            // Add throws if another thread has added the key since TryGetValue; the table itself
-            // is safe to share between threads.
-            CustomPropertyTable.Add(@object, value);
+            // If another thread has added the key since TryGetValue, its value is returned
+            // instead; the table itself is safe to share between threads.
+            if (!CustomPropertyTable.TryAdd(@object, value))
+                CustomPropertyTable.TryGetValue(@object, out value);
             return value;
         }
 
@@ -294,7 +339,8 @@ namespace Universal.Common.Reflection.Extensions
                 return (T)value;
 
             value = Activator.CreateInstance<T>();
-            CustomPropertyTable.Add(@object, value);
+            if (!CustomPropertyTable.TryAdd(@object, value))
+                CustomPropertyTable.TryGetValue(@object, out value);
             return (T)value;
         }
     }

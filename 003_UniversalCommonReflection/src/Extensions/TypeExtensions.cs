@@ -1,5 +1,6 @@
 using System;
 using System.Collections;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
 using System.Linq.Expressions;
@@ -44,9 +45,9 @@ namespace Universal.Common.Reflection.Extensions
             BindingFlags.Static | BindingFlags.FlattenHierarchy)
         {
             // A const field is literal and not init-only, so static readonly fields are excluded.
-            // Only fields whose type converts implicitly to T are kept, so the Cast<T> that
-            // follows succeeds for them.
-            return Type.GetFields(bindingFlags).Where(x => x.IsLiteral && !x.IsInitOnly && x.FieldType.IsImplicitlyCastableTo(typeof(T))).Select(x => x.GetRawConstantValue()).Cast<T>().ToList();
+            // Only fields whose type converts implicitly to T are kept, and each value is
+            // converted to T by the runtime binder, so an int constant gives a long for T long.
+            return Type.GetFields(bindingFlags).Where(x => x.IsLiteral && !x.IsInitOnly && x.FieldType.IsImplicitlyCastableTo(typeof(T))).Select(x => (T)(dynamic)x.GetRawConstantValue()).ToList();
         }
 
         /// <summary>
@@ -127,8 +128,8 @@ namespace Universal.Common.Reflection.Extensions
         }
 
         /// <summary>
-        /// This set is also a cache, since IsBlittable adds qualifying structs to it. It is not
-        /// synchronized, so concurrent calls can corrupt it.
+        /// This set is also a cache, since IsBlittable adds qualifying structs to it. It is locked
+        /// for each use, so concurrent calls can share it.
         /// </summary>
         private static HashSet<Type> BlittableTypes = new HashSet<Type>
     {
@@ -157,24 +158,25 @@ namespace Universal.Common.Reflection.Extensions
             // An array counts only when its element type is already in the set; a struct element
             // that has not yet been cached is rejected.
             if (Type.IsArray)
-                return BlittableTypes.Contains(Type.GetElementType());
+                lock (BlittableTypes) return BlittableTypes.Contains(Type.GetElementType());
 
-            if (BlittableTypes.Contains(Type))
-                return true;
+            lock (BlittableTypes)
+                if (BlittableTypes.Contains(Type))
+                    return true;
 
             // A struct qualifies when its layout is not Auto and every instance field, private
             // ones included, is a non-array blittable type. A struct with no StructLayout
             // attribute gives null, which also passes the Auto check.
             if (Type.IsValueType && (Type.GetCustomAttribute<StructLayoutAttribute>()?.Value != LayoutKind.Auto) && Type.GetFields(BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public).All(x => !x.FieldType.IsArray && x.FieldType.IsBlittable()))
             {
-                BlittableTypes.Add(Type);
+                lock (BlittableTypes) BlittableTypes.Add(Type);
                 return true;
             }
 
             return false;
         }
 
-        private static readonly Dictionary<KeyValuePair<Type, Type>, bool> CastCache = new Dictionary<KeyValuePair<Type, Type>, bool>();
+        private static readonly ConcurrentDictionary<KeyValuePair<Type, Type>, bool> CastCache = new ConcurrentDictionary<KeyValuePair<Type, Type>, bool>();
 
         /// <summary>
         /// Determines if an object of the specified <see cref="Type"/> can be cast to another specfied
@@ -240,8 +242,7 @@ namespace Universal.Common.Reflection.Extensions
                 }
             }
 
-            // The cache is shared and not synchronized. The result is computed again on every
-            // miss.
+            // The cache is shared between threads. The result is computed again on every miss.
             CastCache[castCacheKey] = isCastable;
             return isCastable;
         }
@@ -308,7 +309,7 @@ namespace Universal.Common.Reflection.Extensions
                                            null;
 
                 if (genericInterfaceType != null)
-                    return arrayWithNonValueElementType.GetInterfaces().Any(i => i.IsGenericType && i.GetGenericTypeDefinition() == genericInterfaceType.GetGenericTypeDefinition() && i.GetGenericArguments().Zip(to.GetGenericArguments(), (ia, ta) => ta.IsAssignableFrom(ia) || ia.IsAssignableFrom(ta)).All(b => b));
+                    return arrayWithNonValueElementType.GetInterfaces().Any(i => i.IsGenericType && i.GetGenericTypeDefinition() == genericInterfaceType.GetGenericTypeDefinition() && i.GetGenericArguments().Zip(genericInterfaceType.GetGenericArguments(), (ia, ta) => ta.IsAssignableFrom(ia) || ia.IsAssignableFrom(ta)).All(b => b));
             }
 
             // The conversion operators of both types are searched. An operator matches when it
@@ -336,7 +337,7 @@ namespace Universal.Common.Reflection.Extensions
             }
         }
 
-        private static readonly Dictionary<KeyValuePair<Type, Type>, bool> ImplicitCastCache = new Dictionary<KeyValuePair<Type, Type>, bool>();
+        private static readonly ConcurrentDictionary<KeyValuePair<Type, Type>, bool> ImplicitCastCache = new ConcurrentDictionary<KeyValuePair<Type, Type>, bool>();
 
         /// <summary>
         /// Determines if an object of the specified <see cref="Type"/> can be implicitly cast to another specfied
@@ -385,7 +386,7 @@ namespace Universal.Common.Reflection.Extensions
             return isCastable;
         }
 
-        private static Dictionary<Type, bool> PinnabilityCache = new Dictionary<Type, bool>();
+        private static ConcurrentDictionary<Type, bool> PinnabilityCache = new ConcurrentDictionary<Type, bool>();
 
         /// <summary>
         /// Determines whether the specified <see cref="Type"/> is pinnable or not. If this returns <see langword="true"/>,
@@ -398,7 +399,7 @@ namespace Universal.Common.Reflection.Extensions
         public static bool IsPinnable(this Type Type)
         {
             // Both outcomes are cached per type, so the probe allocation below happens once per
-            // type. The cache is not synchronized.
+            // type, or once per thread that misses it at the same time.
             if (PinnabilityCache.ContainsKey(Type))
                 return PinnabilityCache[Type];
 
@@ -415,12 +416,12 @@ namespace Universal.Common.Reflection.Extensions
                 // instantiated also throw and are recorded as false.
                 var handle = GCHandle.Alloc(FormatterServices.GetUninitializedObject(Type), GCHandleType.Pinned);
                 handle.Free();
-                PinnabilityCache.Add(Type, true);
+                PinnabilityCache[Type] = true;
                 return true;
             }
             catch
             {
-                PinnabilityCache.Add(Type, false);
+                PinnabilityCache[Type] = false;
                 return false;
             }
         }

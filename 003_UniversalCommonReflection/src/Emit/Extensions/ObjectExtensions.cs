@@ -1,4 +1,6 @@
 using System;
+using System.Collections.Concurrent;
+using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
 using System.Reflection.Emit;
@@ -75,9 +77,14 @@ namespace Universal.Common.Reflection.Emit.Extensions
 
         private static Type CreateProxyInterfaceType(Type objectType, Type interfaceType)
         {
-            // Every call defines a fresh dynamic assembly and module and nothing is cached, so
-            // each call leaves another assembly loaded. The type reuses the wrapped type's full
-            // name.
+            // Each pair of types is built once, in a dynamic assembly and module of its own; later
+            // calls return the cached type. The type reuses the wrapped type's full name.
+            var proxyKey = new KeyValuePair<Type, Type>(objectType, interfaceType);
+            if (mProxyInterfaceTypeMap.TryGetValue(proxyKey, out Type proxyType))
+            {
+                return proxyType;
+            }
+
             TypeBuilder tb = AssemblyBuilder.DefineDynamicAssembly(Assembly.GetExecutingAssembly().GetName(),
                     AssemblyBuilderAccess.Run)
                     .DefineDynamicModule("DynamicModule")
@@ -103,16 +110,23 @@ namespace Universal.Common.Reflection.Emit.Extensions
             foreach (PropertyInfo objectProperty in objectType.GetProperties(BindingFlags.Instance | BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.FlattenHierarchy))
             {
                 PropertyInfo interfaceProperty = interfaceType.GetProperty(objectProperty.Name, BindingFlags.Instance | BindingFlags.Static | BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.FlattenHierarchy);
-                PropertyBuilder propertyBuilder = tb.DefineProperty(objectProperty.Name, objectProperty.Attributes, objectProperty.PropertyType, null);
+                // An indexer's accessors take its index parameters first and pass them on.
+                Type[] indexTypes = objectProperty.GetIndexParameters().Select(x => x.ParameterType).ToArray();
+                PropertyBuilder propertyBuilder = tb.DefineProperty(objectProperty.Name, objectProperty.Attributes, objectProperty.PropertyType, indexTypes);
 
                 if (objectProperty.GetGetMethod(true) != null && objectProperty.GetGetMethod(true).IsPublic)
                 {
-                    MethodBuilder getMethodBuilder = tb.DefineMethod("get_" + objectProperty.Name, MethodAttributes.Public | MethodAttributes.SpecialName | MethodAttributes.HideBySig | MethodAttributes.Virtual, objectProperty.PropertyType, Type.EmptyTypes);
+                    MethodBuilder getMethodBuilder = tb.DefineMethod("get_" + objectProperty.Name, MethodAttributes.Public | MethodAttributes.SpecialName | MethodAttributes.HideBySig | MethodAttributes.Virtual, objectProperty.PropertyType, indexTypes);
                     ILGenerator getIL = getMethodBuilder.GetILGenerator();
                     getIL.Emit(OpCodes.Ldarg_0);
-                    getIL.Emit(OpCodes.Ldfld, fieldBuilder);
-                    // Callvirt is emitted even for value-type or static targets, since no boxing
-                    // or static check is done.
+                    getIL.Emit(objectType.IsValueType ? OpCodes.Ldflda : OpCodes.Ldfld, fieldBuilder);
+                    for (int i = 0; i < indexTypes.Length; i++)
+                    {
+                        getIL.Emit(OpCodes.Ldarg, (short) (i + 1));
+                    }
+                    // A value-type target is called through the field's address with a
+                    // constrained Callvirt; Callvirt is emitted even for static targets.
+                    if (objectType.IsValueType) getIL.Emit(OpCodes.Constrained, objectType);
                     getIL.EmitCall(OpCodes.Callvirt, objectProperty.GetGetMethod(), null);
                     getIL.Emit(OpCodes.Ret);
 
@@ -126,11 +140,15 @@ namespace Universal.Common.Reflection.Emit.Extensions
 
                 if (objectProperty.GetSetMethod(true) != null && objectProperty.GetSetMethod(true).IsPublic)
                 {
-                    MethodBuilder setMethodBuilder = tb.DefineMethod("set_" + objectProperty.Name, MethodAttributes.Public | MethodAttributes.SpecialName | MethodAttributes.HideBySig | MethodAttributes.Virtual, null, new Type[] { objectProperty.PropertyType });
+                    MethodBuilder setMethodBuilder = tb.DefineMethod("set_" + objectProperty.Name, MethodAttributes.Public | MethodAttributes.SpecialName | MethodAttributes.HideBySig | MethodAttributes.Virtual, null, indexTypes.Concat(new Type[] { objectProperty.PropertyType }).ToArray());
                     ILGenerator setIL = setMethodBuilder.GetILGenerator();
                     setIL.Emit(OpCodes.Ldarg_0);
-                    setIL.Emit(OpCodes.Ldfld, fieldBuilder);
-                    setIL.Emit(OpCodes.Ldarg_1);
+                    setIL.Emit(objectType.IsValueType ? OpCodes.Ldflda : OpCodes.Ldfld, fieldBuilder);
+                    for (int i = 0; i <= indexTypes.Length; i++)
+                    {
+                        setIL.Emit(OpCodes.Ldarg, (short) (i + 1));
+                    }
+                    if (objectType.IsValueType) setIL.Emit(OpCodes.Constrained, objectType);
                     setIL.EmitCall(OpCodes.Callvirt, objectProperty.GetSetMethod(), null);
                     setIL.Emit(OpCodes.Ret);
 
@@ -143,16 +161,21 @@ namespace Universal.Common.Reflection.Emit.Extensions
                 }
             }
 
-            foreach (MethodInfo objectMethod in objectType.GetMethods(BindingFlags.Instance | BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.FlattenHierarchy).Where(x => !x.IsSpecialName))
+            // Only public instance methods are forwarded: a static method has no instance to call
+            // it on, and a non-public one, such as the protected Finalize, is not the proxy's to call.
+            foreach (MethodInfo objectMethod in objectType.GetMethods(BindingFlags.Instance | BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.FlattenHierarchy).Where(x => !x.IsSpecialName && x.IsPublic && !x.IsStatic))
             {
                 // The interface method is found by name and exact parameter types; a method with
                 // no match becomes an extra public member.
                 MethodInfo interfaceMethod = interfaceType.GetMethod(objectMethod.Name, objectMethod.GetParameters().Select(x => x.ParameterType).ToArray());
                 MethodBuilder methodBuilder = tb.DefineMethod(objectMethod.Name, MethodAttributes.Public | MethodAttributes.Virtual, objectMethod.ReturnType, objectMethod.GetParameters().Select(x => x.ParameterType).ToArray());
+                // A generic method gets type parameters of its own and calls the wrapped method
+                // closed over them; the interface's generic method then matches it by signature.
+                MethodInfo calledMethod = objectMethod.IsGenericMethod ? objectMethod.MakeGenericMethod(methodBuilder.DefineGenericParameters(objectMethod.GetGenericArguments().Select(x => x.Name).ToArray())) : objectMethod;
 
                 ILGenerator methodIL = methodBuilder.GetILGenerator();
                 methodIL.Emit(OpCodes.Ldarg_0);
-                methodIL.Emit(OpCodes.Ldfld, fieldBuilder);
+                methodIL.Emit(objectType.IsValueType ? OpCodes.Ldflda : OpCodes.Ldfld, fieldBuilder);
 
                 for (int i = 0; i < objectMethod.GetParameters().Length; i++)
                 {
@@ -160,7 +183,8 @@ namespace Universal.Common.Reflection.Emit.Extensions
                     methodIL.Emit(OpCodes.Ldarg, (short) (i + 1));
                 }
 
-                methodIL.EmitCall(OpCodes.Callvirt, objectMethod, null);
+                if (objectType.IsValueType) methodIL.Emit(OpCodes.Constrained, objectType);
+                methodIL.EmitCall(OpCodes.Callvirt, calledMethod, null);
                 methodIL.Emit(OpCodes.Ret);
 
                 if (interfaceMethod != null)
@@ -189,8 +213,9 @@ namespace Universal.Common.Reflection.Emit.Extensions
 
                     ILGenerator methodIL = setMethodBuilder.GetILGenerator();
                     methodIL.Emit(OpCodes.Ldarg_0);
-                    methodIL.Emit(OpCodes.Ldfld, fieldBuilder);
+                    methodIL.Emit(objectType.IsValueType ? OpCodes.Ldflda : OpCodes.Ldfld, fieldBuilder);
                     methodIL.Emit(OpCodes.Ldarg_1);
+                    if (objectType.IsValueType) methodIL.Emit(OpCodes.Constrained, objectType);
                     methodIL.EmitCall(OpCodes.Callvirt, objectEvent.GetAddMethod(), null);
                     methodIL.Emit(OpCodes.Ret);
 
@@ -211,8 +236,9 @@ namespace Universal.Common.Reflection.Emit.Extensions
 
                     ILGenerator methodIL = setMethodBuilder.GetILGenerator();
                     methodIL.Emit(OpCodes.Ldarg_0);
-                    methodIL.Emit(OpCodes.Ldfld, fieldBuilder);
+                    methodIL.Emit(objectType.IsValueType ? OpCodes.Ldflda : OpCodes.Ldfld, fieldBuilder);
                     methodIL.Emit(OpCodes.Ldarg_1);
+                    if (objectType.IsValueType) methodIL.Emit(OpCodes.Constrained, objectType);
                     methodIL.EmitCall(OpCodes.Callvirt, objectEvent.GetRemoveMethod(), null);
                     methodIL.Emit(OpCodes.Ret);
 
@@ -227,7 +253,9 @@ namespace Universal.Common.Reflection.Emit.Extensions
 
             // CreateTypeInfo fails at this point if any interface member was left without an
             // implementation.
-            return tb.CreateTypeInfo();
+            return mProxyInterfaceTypeMap.GetOrAdd(proxyKey, tb.CreateTypeInfo());
         }
+
+        private static ConcurrentDictionary<KeyValuePair<Type, Type>, Type> mProxyInterfaceTypeMap = new ConcurrentDictionary<KeyValuePair<Type, Type>, Type>();
     }
 }

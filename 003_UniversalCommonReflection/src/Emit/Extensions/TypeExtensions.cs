@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
@@ -19,9 +20,8 @@ namespace Universal.Common.Reflection.Emit.Extensions
                 throw new ArgumentException("Provided argument must be an interface type.");
             }
 
-            // Each interface is built only once; later calls return the cached type. The
-            // dictionary has no lock, so concurrent first calls for the same interface can both
-            // build and the second Add throws.
+            // Each interface is built only once; later calls return the cached type. Concurrent
+            // first calls for the same interface can both build, and the first type stored wins.
             if (mInterfaceTypeProxyValueTypeMap.ContainsKey(interfaceType))
             {
                 return mInterfaceTypeProxyValueTypeMap[interfaceType];
@@ -58,16 +58,19 @@ namespace Universal.Common.Reflection.Emit.Extensions
                 // property.
                 FieldBuilder fBuilder = typeBuilder.DefineField("<" + property.Name + ">k__BackingField", property.PropertyType, FieldAttributes.Private | FieldAttributes.SpecialName);
                 // The copying constructor stores the argument's current getter value into this
-                // field, once per property.
-                structCtorIL.Emit(OpCodes.Ldarg_0);
-                structCtorIL.Emit(OpCodes.Ldarg_1);
-                // A vararg getter is called with an empty optional-type list; any other getter is
-                // called with null.
-                if ((property.GetGetMethod().CallingConvention & CallingConventions.VarArgs) == CallingConventions.VarArgs)
-                    structCtorIL.EmitCall(OpCodes.Callvirt, property.GetGetMethod(), Type.EmptyTypes);
-                else
-                    structCtorIL.EmitCall(OpCodes.Callvirt, property.GetGetMethod(), null);
-                structCtorIL.Emit(OpCodes.Stfld, fBuilder);
+                // field, once per property; a write-only property has no value to copy.
+                if (property.CanRead)
+                {
+                    structCtorIL.Emit(OpCodes.Ldarg_0);
+                    structCtorIL.Emit(OpCodes.Ldarg_1);
+                    // A vararg getter is called with an empty optional-type list; any other getter is
+                    // called with null.
+                    if ((property.GetGetMethod().CallingConvention & CallingConventions.VarArgs) == CallingConventions.VarArgs)
+                        structCtorIL.EmitCall(OpCodes.Callvirt, property.GetGetMethod(), Type.EmptyTypes);
+                    else
+                        structCtorIL.EmitCall(OpCodes.Callvirt, property.GetGetMethod(), null);
+                    structCtorIL.Emit(OpCodes.Stfld, fBuilder);
+                }
 
 
                 Label nullLabel = getHashCodeIL.DefineLabel();
@@ -91,14 +94,17 @@ namespace Universal.Common.Reflection.Emit.Extensions
                 if ((fBuilder.FieldType.IsValueType))
                 {
                     getHashCodeIL.Emit(OpCodes.Ldflda, fBuilder);
-                    // Value-type fields are called through their address with Call, so the value
-                    // is not boxed.
-                    getHashCodeIL.EmitCall(OpCodes.Call, fBuilder.FieldType.GetMethod("GetHashCode", Type.EmptyTypes), null);
+                    // Value-type fields are called through their address with a constrained
+                    // Callvirt, so the value is boxed only when its type (an enum, or a struct
+                    // without its own GetHashCode) keeps the inherited one.
+                    getHashCodeIL.Emit(OpCodes.Constrained, fBuilder.FieldType);
+                    getHashCodeIL.EmitCall(OpCodes.Callvirt, typeof(object).GetMethod("GetHashCode", Type.EmptyTypes), null);
                 }
                 else
                 {
+                    // Object's GetHashCode is found for every reference type, interfaces included.
                     getHashCodeIL.Emit(OpCodes.Ldfld, fBuilder);
-                    getHashCodeIL.EmitCall(OpCodes.Callvirt, fBuilder.FieldType.GetMethod("GetHashCode", Type.EmptyTypes), null);
+                    getHashCodeIL.EmitCall(OpCodes.Callvirt, typeof(object).GetMethod("GetHashCode", Type.EmptyTypes), null);
                 }
                 getHashCodeIL.Emit(OpCodes.Br_S, hashMergeLabel);
                 getHashCodeIL.MarkLabel(nullLabel);
@@ -150,8 +156,10 @@ namespace Universal.Common.Reflection.Emit.Extensions
             // one.
             typeBuilder.DefineMethodOverride(GetHashCodeMBuilder, GetHashCode);
 
-            // Implement events.
-            foreach (EventInfo eEventInfo in interfaceType.GetEvents(BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.FlattenHierarchy))
+            // Implement events. FlattenHierarchy does not reach base interfaces, so their members
+            // are gathered from each interface the type inherits.
+            Type[] interfaceTypes = new[] { interfaceType }.Concat(interfaceType.GetInterfaces()).ToArray();
+            foreach (EventInfo eEventInfo in interfaceTypes.SelectMany(x => x.GetEvents(BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.FlattenHierarchy)))
             {
                 EventBuilder eBuilder = typeBuilder.DefineEvent(eEventInfo.Name, eEventInfo.Attributes, eEventInfo.EventHandlerType);
 
@@ -171,9 +179,12 @@ namespace Universal.Common.Reflection.Emit.Extensions
             }
 
             // Implement functions.
-            foreach (MethodInfo item in interfaceType.GetMethods(BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.FlattenHierarchy).Except(members))
+            foreach (MethodInfo item in interfaceTypes.SelectMany(x => x.GetMethods(BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.FlattenHierarchy)).Except(members))
             {
                 MethodBuilder mBuilder = typeBuilder.DefineMethod(item.Name, MethodAttributes.Public | MethodAttributes.Virtual, item.ReturnType, item.GetParameters().Select(x => x.ParameterType).ToArray());
+                // A generic method gets type parameters of its own, so its signature matches.
+                if (item.IsGenericMethod)
+                    mBuilder.DefineGenericParameters(item.GetGenericArguments().Select(x => x.Name).ToArray());
                 mBuilder.GetILGenerator().ThrowException(typeof(NotImplementedException));
                 typeBuilder.DefineMethodOverride(mBuilder, item);
             }
@@ -181,10 +192,9 @@ namespace Universal.Common.Reflection.Emit.Extensions
             Type returnedType = typeBuilder.CreateTypeInfo();
             // Added only after CreateTypeInfo succeeds, so a failed build leaves nothing cached
             // and a later call tries again.
-            mInterfaceTypeProxyValueTypeMap.Add(interfaceType, returnedType);
-            return returnedType;
+            return mInterfaceTypeProxyValueTypeMap.GetOrAdd(interfaceType, returnedType);
         }
 
-        private static Dictionary<Type, Type> mInterfaceTypeProxyValueTypeMap = new Dictionary<Type, Type>();
+        private static ConcurrentDictionary<Type, Type> mInterfaceTypeProxyValueTypeMap = new ConcurrentDictionary<Type, Type>();
     }
 }
