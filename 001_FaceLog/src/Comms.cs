@@ -330,7 +330,7 @@ namespace FaceLog
                 string szNew = szDecrypt;
                 if (bDecrypt)
                     szNew = Decrypt(szDecrypt);
-                HandleOutput(szNew);
+                await HandleOutput(szNew);
                 dataStream?.Dispose();
                 reader?.Dispose();
                 response?.Dispose();

@@ -124,9 +124,9 @@ public class CommsImport
 		}
 
 		/// <summary>
-		/// async void: exceptions raised after the first await are not seen by the caller.
+		/// The caller awaits it, so a row it cannot apply is reported as a failed import.
 		/// </summary>
-		public async void HandleReturn(string szIn, TextView tw)
+		public async Task HandleReturn(string szIn, TextView tw)
 		{
 			m_tw = tw;
             if (szIn != null)
@@ -140,7 +140,7 @@ public class CommsImport
                 if (szCustomer.Length > 0 && szIn != "")
                 {
                     // The server row is read by position: 0 address, 1 project, 5 colour, 6 image,
-                    // 7 face, 8 voice, 9 speech, 10 PIN; a shorter row throws.
+                    // 7 face, 8 voice, 9 speech, 10 PIN; a shorter row throws to the caller.
                     await ForceSettings(szCustomer[0][0], szCustomer[0][1], szCustomer[0][10], szCustomer[0][6], szCustomer[0][7], szCustomer[0][8], szCustomer[0][9], szCustomer[0][5]);
                     tw.SetTextColor(Android.Graphics.Color.Black);
                     tw.Text = "Customer settings imported successfully - Web address: " + szCustomer[0][0] + " - Product ID: " + szCustomer[0][1] + ". ";
@@ -195,14 +195,15 @@ public class CommsImport
                                 await Task.Delay(1000);
                                 await client.PersonGroup.TrainAsync(FaceLogFragment.m_szCustomer);
                                 // Polls once a second until training is no longer Running; there
-                                // is no upper limit on how long it waits.
+                                // is no upper limit on how long it waits. Only Succeeded registers
+                                // the customer; any other status is shown as an error.
                                 for (;;)
                                 { 
                                     var ts = await client.PersonGroup.GetTrainingStatusAsync(FaceLogFragment.m_szCustomer);
                                     if (ts.Status != TrainingStatusType.Running)
                                     {
-                                        m_tw.SetTextColor(Android.Graphics.Color.Black);
-                                        m_tw.Text += "New customer registered.";
+                                        m_tw.SetTextColor(ts.Status == TrainingStatusType.Succeeded ? Android.Graphics.Color.Black : Android.Graphics.Color.Red);
+                                        m_tw.Text += ts.Status == TrainingStatusType.Succeeded ? "New customer registered." : "Error - training " + ts.Status + ".";
                                         break;
                                     }
                                     await Task.Delay(1000);
@@ -405,7 +406,7 @@ public class CommsImport
                     {
                         // With only one marker, result1 is still empty, so HandleReturn reports
                         // the customer as not recognised.
-                        HandleReturn(result1, tw);
+                        await HandleReturn(result1, tw);
                         // Clean up the streams.
                         if (dataStream != null)
                             dataStream.Dispose();
@@ -435,7 +436,7 @@ public class CommsImport
                     btnOK.Enabled = true;
                     return;
                 }
-                HandleReturn(result1, tw);
+                await HandleReturn(result1, tw);
 				// Clean up the streams.
 				if (dataStream != null)
 					dataStream.Dispose();

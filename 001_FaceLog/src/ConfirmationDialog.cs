@@ -33,10 +33,9 @@ namespace FaceLog
         {
             public void OnClick(IDialogInterface dialog, int which)
             {
-                // Camera and microphone are requested in two separate calls, each with its own
-                // request code.
-                mParent.RequestPermissions(new string[] { Manifest.Permission.Camera }, FaceLogFragment.REQUEST_CAMERA_PERMISSION);
-                mParent.RequestPermissions(new string[] { Manifest.Permission.RecordAudio }, FaceLogFragment.REQUEST_MICROPHONE);
+                // Camera and microphone are requested in one call, since Android cancels a request
+                // made while another is waiting for its result.
+                mParent.RequestPermissions(new string[] { Manifest.Permission.Camera, Manifest.Permission.RecordAudio }, FaceLogFragment.REQUEST_CAMERA_PERMISSION);
             }
         }
 

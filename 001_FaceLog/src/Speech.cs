@@ -31,7 +31,11 @@ namespace FaceLog
         }
         public void Create()
         {
-            if (speech != null) speech.Dispose();
+            if (speech != null)
+            {
+                speech.Destroy();
+                speech.Dispose();
+            }
             speech = SpeechRecognizer.CreateSpeechRecognizer(m_context);
             speech.SetRecognitionListener(m_ims);
             speech.StartListening(speechIntent);
@@ -41,6 +45,7 @@ namespace FaceLog
             if (speech != null)
             {
                 speech.Cancel();
+                speech.Destroy();
                 speech.Dispose();
                 speech = null;
             }
@@ -153,44 +158,44 @@ namespace FaceLog
                         m_flf.Click(Resource.Id.btnOut);
                 }
             }
-            if (szTest.IndexOf("one") >= 0 ||
-                szTest.IndexOf("won") >= 0 ||
-                szTest.IndexOf("1") >= 0)
-                m_flf.AddEdit("1");
-            if (szTest.IndexOf("two") >= 0 ||
-                szTest.IndexOf("to") >= 0 ||
-                szTest.IndexOf("too") >= 0 ||
-                szTest.IndexOf("2") >= 0)
-                m_flf.AddEdit("2");
-            if (szTest.IndexOf("three") >= 0 ||
-                szTest.IndexOf("3") >= 0)
-                m_flf.AddEdit("3");
-            if (szTest.IndexOf("four") >= 0 ||
-                szTest.IndexOf("fur") >= 0 ||
-                szTest.IndexOf("for") >= 0 ||
-                szTest.IndexOf("fore") >= 0 ||
-                szTest.IndexOf("4") >= 0)
-                m_flf.AddEdit("4");
-            if (szTest.IndexOf("five") >= 0 ||
-                szTest.IndexOf("5") >= 0)
-                m_flf.AddEdit("5");
-            if (szTest.IndexOf("six") >= 0 ||
-                szTest.IndexOf("6") >= 0)
-                m_flf.AddEdit("6");
-            if (szTest.IndexOf("seven") >= 0 ||
-                szTest.IndexOf("7") >= 0)
-                m_flf.AddEdit("7");
-            if (szTest.IndexOf("eight") >= 0 ||
-                szTest.IndexOf("ate") >= 0 ||
-                szTest.IndexOf("8") >= 0)
-                m_flf.AddEdit("8");
-            if (szTest.IndexOf("nine") >= 0 ||
-                szTest.IndexOf("9") >= 0)
-                m_flf.AddEdit("9");
-            if (szTest.IndexOf("zero") >= 0 ||
-                szTest.IndexOf("0") >= 0 ||
-                szTest.IndexOf("nought") >= 0)
-                m_flf.AddEdit("0");
+            // Each word adds its digit in the order spoken, and a number heard as figures adds
+            // each figure; a word that only contains a digit's sound, such as "today", adds none.
+            foreach (string szWord in szTest.Split(' '))
+            {
+                if (szWord == "one" ||
+                    szWord == "won")
+                    m_flf.AddEdit("1");
+                if (szWord == "two" ||
+                    szWord == "to" ||
+                    szWord == "too")
+                    m_flf.AddEdit("2");
+                if (szWord == "three")
+                    m_flf.AddEdit("3");
+                if (szWord == "four" ||
+                    szWord == "fur" ||
+                    szWord == "for" ||
+                    szWord == "fore")
+                    m_flf.AddEdit("4");
+                if (szWord == "five")
+                    m_flf.AddEdit("5");
+                if (szWord == "six")
+                    m_flf.AddEdit("6");
+                if (szWord == "seven")
+                    m_flf.AddEdit("7");
+                if (szWord == "eight" ||
+                    szWord == "ate")
+                    m_flf.AddEdit("8");
+                if (szWord == "nine")
+                    m_flf.AddEdit("9");
+                if (szWord == "zero" ||
+                    szWord == "nought")
+                    m_flf.AddEdit("0");
+                foreach (char c in szWord)
+                {
+                    if (c >= '0' && c <= '9')
+                        m_flf.AddEdit(c.ToString());
+                }
+            }
 
             if (szTest.IndexOf("clear") >= 0)
                 m_flf.Clear();

@@ -2,7 +2,8 @@
 // alert dialogs, and the activity thread: the app's main thread with its message queue, which launches
 // the MainLauncher activity, runs posted work and await continuations in order, keeps the open dialogs,
 // answers permission requests as the user allowing them (permissions the manifest declares; they are
-// kept in the device's data folder) and prints toasts and requests on the device's output.
+// kept in the device's data folder), one request at a time as Android does, and prints toasts and
+// requests on the device's output.
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
@@ -218,6 +219,7 @@ namespace Android.App
             Activity = null;
             Dialogs.Clear();
             Android.Speech.SpeechRecognizer.Listening = null;
+            s_bPermissionRequest = false;
             s_queue = new BlockingCollection<Action>();
             s_thread = new Thread(Loop) { IsBackground = true, Name = "main" };
             s_thread.Start(s_queue);
@@ -306,8 +308,20 @@ namespace Android.App
             return new HashSet<string>(File.Exists(szPath) ? File.ReadAllLines(szPath) : new string[0]);
         }
 
+        /// <summary>Whether a permission request is waiting for its result.</summary>
+        private static bool s_bPermissionRequest;
+
         internal static void RequestPermissions(AndroidX.Fragment.App.Fragment fragment, string[] permissions, int requestCode)
         {
+            // Android takes one set of permissions at a time: a request made while another waits
+            // for its result is cancelled, with empty results.
+            if (s_bPermissionRequest)
+            {
+                Print("Permission request " + requestCode + ": cancelled, another request is waiting");
+                Post(() => fragment.OnRequestPermissionsResult(requestCode, new string[0], new Permission[0]));
+                return;
+            }
+            s_bPermissionRequest = true;
             var results = permissions.Select(p => Application.Context.DeclaredPermissions.Contains(p) ? Permission.Granted : Permission.Denied).ToArray();
             for (int i = 0; i < permissions.Length; i++)
             {
@@ -315,7 +329,11 @@ namespace Android.App
             }
             Directory.CreateDirectory(DataDirectory);
             File.AppendAllLines(Path.Combine(DataDirectory, "permissions"), permissions.Where((p, i) => results[i] == Permission.Granted));
-            Post(() => fragment.OnRequestPermissionsResult(requestCode, permissions, results));
+            Post(() =>
+            {
+                s_bPermissionRequest = false;
+                fragment.OnRequestPermissionsResult(requestCode, permissions, results);
+            });
         }
 
         private static void Loop(object queue)

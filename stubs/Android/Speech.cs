@@ -79,6 +79,12 @@ namespace Android.Speech
             Cancel();
         }
 
+        /// <summary>Releases the recognizer; it hears nothing after.</summary>
+        public void Destroy()
+        {
+            Cancel();
+        }
+
         /// <summary>The listening recognizer hears the words; false when none is listening.</summary>
         internal static bool Hear(string words)
         {

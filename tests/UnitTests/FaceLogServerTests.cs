@@ -73,6 +73,7 @@ namespace UnitTests
                 Assert.EndsWith("image drawable facelogpuzzle50", app.Line("imf"));
                 Assert.Contains("Nobody is listening.", app.Do("wait 1.2", "say one"));
                 Assert.Contains("\"This customer ID is not recognised.\" visible enabled text #FFFF0000", Import(app, "NOBODY", "recognised."));
+                Assert.Contains("\"Customer server not found. \" visible enabled text #FFFF0000", Import(app, "SHORT", "not found"));
             }
         }
 

@@ -109,7 +109,8 @@ namespace UnitTests
 
                 string szRequests = app.Do("tap positive");
                 Assert.Contains("Permission request 1: android.permission.CAMERA granted", szRequests);
-                Assert.Contains("Permission request 2: android.permission.RECORD_AUDIO granted", szRequests);
+                Assert.Contains("Permission request 1: android.permission.RECORD_AUDIO granted", szRequests);
+                Assert.DoesNotContain("cancelled", szRequests);
                 Assert.Contains("btnIn Button \"Clock In\" visible enabled text #FF000000", app.Do("tap btnIn", "show"));
                 Assert.Contains("txtStatus TextView \"Enter your number first.\" visible enabled text #FFFF0000", app.Do("show"));
             }
@@ -173,6 +174,9 @@ namespace UnitTests
                 Assert.Contains("\"12\"", app.Line("txtNumber"));
                 app.Do("say clear");
                 Assert.Contains("\"\"", app.Line("txtNumber"));
+                app.Do("say two one", "say four four today", "say 321");
+                Assert.Contains("\"2144321\"", app.Line("txtNumber"));
+                app.Do("say clear");
 
                 app.Do("say one two three", "say ok");
                 Assert.Contains("\"Enter the customer ID\"", app.Line("txtStatus"));
