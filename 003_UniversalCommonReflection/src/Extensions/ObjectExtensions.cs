@@ -240,18 +240,7 @@ namespace Universal.Common.Reflection.Extensions
             foreach (var other_Item in other)
             {
                 Type elementType = TypeExtensions.GetGenericEnumerableType(ICollection.GetType());
-                object newObject;
-                if (typeof(IConvertible).IsAssignableFrom(elementType))
-                {
-                    newObject = Convert.ChangeType(other_Item, elementType);
-                }
-                else
-                {
-                    // The element type needs a public parameterless constructor, or Activator throws.
-                    newObject = Activator.CreateInstance(elementType);
-
-                    ObjectExtensions.Bind(newObject, other_Item);
-                }
+                object newObject = ObjectExtensions.NewItem(elementType, other_Item);
 
                 ICollection.GetType().GetMethod("Add").Invoke(ICollection, new object[]
                                                                        {
@@ -270,20 +259,27 @@ namespace Universal.Common.Reflection.Extensions
 
             foreach (var other_Item in other)
             {
-                // The item stays boxed while Bind changes it, so a value type T keeps the bound
-                // values; strings, numbers and other convertible values are converted instead.
-                object newItem;
-                if (typeof(IConvertible).IsAssignableFrom(typeof(T)))
-                {
-                    newItem = Convert.ChangeType(other_Item, typeof(T));
-                }
-                else
-                {
-                    newItem = Activator.CreateInstance(typeof(T));
-                    Bind(newItem, other_Item); 
-                }
-                ICollection.Add((T)newItem);
+                ICollection.Add((T)NewItem(typeof(T), other_Item));
             }
+        }
+
+        /// <summary>
+        /// One collection item made from one source item: a convertible value, such as a string or
+        /// a number, is converted to the element type; anything else is a new instance bound from
+        /// the source item. The item stays boxed while Bind changes it, so a struct keeps the
+        /// bound values.
+        /// </summary>
+        private static object NewItem(Type elementType, object other_Item)
+        {
+            if (typeof(IConvertible).IsAssignableFrom(elementType))
+            {
+                return Convert.ChangeType(other_Item, elementType);
+            }
+
+            // The element type needs a public parameterless constructor, or Activator throws.
+            object newObject = Activator.CreateInstance(elementType);
+            ObjectExtensions.Bind(newObject, other_Item);
+            return newObject;
         }
 
         /// <summary>
