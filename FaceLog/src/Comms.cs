@@ -98,13 +98,13 @@ namespace FaceLog
                 nStart = n + 3;
             }
         }
-        static byte[] decryptDataBuffer(byte[] derivedKeyBuffer, byte[] stringToDecrypt, PCLCrypto.SymmetricAlgorithm algNameString, int keysize, byte[] ivBuffer)
+        static byte[] decryptDataBuffer(byte[] derivedKeyBuffer, byte[] bufferToDecrypt, PCLCrypto.SymmetricAlgorithm symmetricAlgorithm, int keysize, byte[] ivBuffer)
         {
             byte[] b = null;
             try
             {
-                var decryptBuffer = PCLCrypto.WinRTCrypto.CryptographicBuffer.CreateFromByteArray(stringToDecrypt);
-                var algorithm = PCLCrypto.WinRTCrypto.SymmetricKeyAlgorithmProvider.OpenAlgorithm(algNameString);
+                var decryptBuffer = PCLCrypto.WinRTCrypto.CryptographicBuffer.CreateFromByteArray(bufferToDecrypt);
+                var algorithm = PCLCrypto.WinRTCrypto.SymmetricKeyAlgorithmProvider.OpenAlgorithm(symmetricAlgorithm);
                 var key = algorithm.CreateSymmetricKey(derivedKeyBuffer);
                 b = PCLCrypto.WinRTCrypto.CryptographicEngine.Decrypt(key, decryptBuffer, null);
             }
@@ -116,23 +116,23 @@ namespace FaceLog
         public string Decrypt(string szInput)
         {
             PCLCrypto.SymmetricAlgorithm algorithm = PCLCrypto.SymmetricAlgorithm.AesEcb;
-            string m_szKey = "12345678123456781234567812345678";
+            string szKey = "12345678123456781234567812345678";
             int i;
             byte[] output = new byte[szInput.Length / 2];
             for (i = 0; i < szInput.Length / 2; i++)
             {
-                uint lbyte = szInput[i * 2];
-                uint hbyte = szInput[i * 2 + 1];
+                uint nHigh = szInput[i * 2];
+                uint nLow = szInput[i * 2 + 1];
                 uint Out = 0;
-                if (lbyte >= 65 && lbyte <= 70) Out = (lbyte - 65 + 10) * 16;
-                else if (lbyte >= 48 && lbyte <= 57) Out = (lbyte - 48) * 16;
+                if (nHigh >= 65 && nHigh <= 70) Out = (nHigh - 65 + 10) * 16;
+                else if (nHigh >= 48 && nHigh <= 57) Out = (nHigh - 48) * 16;
                 else Out = 0;
-                if (hbyte >= 65 && hbyte <= 70) Out += hbyte - 65 + 10;
-                else if (hbyte >= 48 && hbyte <= 57) Out += hbyte - 48;
+                if (nLow >= 65 && nLow <= 70) Out += nLow - 65 + 10;
+                else if (nLow >= 48 && nLow <= 57) Out += nLow - 48;
                 else Out = 0;
                 output[i] = (byte)Out;
             }
-            var keyBuffer = PCLCrypto.WinRTCrypto.CryptographicBuffer.ConvertStringToBinary(m_szKey, System.Text.Encoding.UTF8);
+            var keyBuffer = PCLCrypto.WinRTCrypto.CryptographicBuffer.ConvertStringToBinary(szKey, System.Text.Encoding.UTF8);
             var iv = PCLCrypto.WinRTCrypto.CryptographicBuffer.ConvertStringToBinary("", System.Text.Encoding.UTF8);
             byte[] ret = decryptDataBuffer(keyBuffer, output, algorithm, keyBuffer.Length, iv);
             if (ret == null)
@@ -140,12 +140,12 @@ namespace FaceLog
             return PCLCrypto.WinRTCrypto.CryptographicBuffer.ConvertBinaryToString(System.Text.Encoding.UTF8, ret);
         }
 
-        static byte[] encryptDataBuffer(byte[] derivedKeyBuffer, byte[] bufferToEncrypt, PCLCrypto.SymmetricAlgorithm algNameString, int keysize, byte[] ivBuffer)
+        static byte[] encryptDataBuffer(byte[] derivedKeyBuffer, byte[] bufferToEncrypt, PCLCrypto.SymmetricAlgorithm symmetricAlgorithm, int keysize, byte[] ivBuffer)
         {
             byte[] outputBuffer = null;
             try
             {
-                var key = PCLCrypto.WinRTCrypto.SymmetricKeyAlgorithmProvider.OpenAlgorithm(algNameString).CreateSymmetricKey(derivedKeyBuffer);
+                var key = PCLCrypto.WinRTCrypto.SymmetricKeyAlgorithmProvider.OpenAlgorithm(symmetricAlgorithm).CreateSymmetricKey(derivedKeyBuffer);
                 var dataToEncrypt = PCLCrypto.WinRTCrypto.CryptographicBuffer.CreateFromByteArray(bufferToEncrypt);
                 var encryptedBuffer = PCLCrypto.WinRTCrypto.CryptographicEngine.Encrypt(key, dataToEncrypt, null);
                 PCLCrypto.WinRTCrypto.CryptographicBuffer.CopyToByteArray(encryptedBuffer, out outputBuffer);
@@ -165,23 +165,21 @@ namespace FaceLog
                 byte[] input = new byte[len];
                 for (i = 0; i < Data.Length; i++)
                 {
-                    UInt32 zbyte = Data[i];
-                    input[i] = (byte)zbyte;
+                    input[i] = (byte)Data[i];
                 }
                 for (i = Data.Length; i < len; i++)
                 {
                     input[i] = 0;
                 }
                 PCLCrypto.SymmetricAlgorithm algorithm = PCLCrypto.SymmetricAlgorithm.AesEcb;
-                string m_szKey = "12345678123456781234567812345678";
-                var keyBuffer = PCLCrypto.WinRTCrypto.CryptographicBuffer.ConvertStringToBinary(m_szKey, System.Text.Encoding.UTF8);
+                string szKey = "12345678123456781234567812345678";
+                var keyBuffer = PCLCrypto.WinRTCrypto.CryptographicBuffer.ConvertStringToBinary(szKey, System.Text.Encoding.UTF8);
                 var iv = PCLCrypto.WinRTCrypto.CryptographicBuffer.ConvertStringToBinary("", System.Text.Encoding.UTF8);
                 byte[] ret = encryptDataBuffer(keyBuffer, input, algorithm, keyBuffer.Length, iv);
                 byte[] output = new byte[ret.Length * 2];
                 for (i = 0; i < ret.Length; i++)
                 {
-                    int cbyte = ret[i];
-                    string sz2 = cbyte.ToString("X2");
+                    string sz2 = ret[i].ToString("X2");
                     output[i * 2] = (byte)sz2[0];
                     output[i * 2 + 1] = (byte)sz2[1];
                 }
@@ -224,7 +222,6 @@ namespace FaceLog
                 nRowsTotal++;
             }
             aRows = new string[nRowsTotal][];
-            nStart = 0;
             nStart = 0;
             nRowsTotal = 0;
             while ((n = szResponse.IndexOf(";;;", nStart)) != -1)
