@@ -35,19 +35,19 @@ namespace Universal.Common.Reflection.Extensions
             }
 
             FieldInfo[] baseFields = tObject.GetType().GetFields();
-            FieldInfo[] targetFields = @object.GetType().GetFields();
+            FieldInfo[] sourceFields = @object.GetType().GetFields();
 
             // Only settable, non-indexed properties of the target are written; every public
             // property of the source may be read.
             PropertyInfo[] baseProperties = tObject.GetType().GetProperties().Where(x => x.SetMethod != null && !x.GetIndexParameters().Any()).ToArray();
-            PropertyInfo[] targetProperties = @object.GetType().GetProperties();
+            PropertyInfo[] sourceProperties = @object.GetType().GetProperties();
 
             foreach (FieldInfo baseField in baseFields)
             {
                 // Match on name and an implicitly castable type; a field on the source wins over a
                 // property with the same name.
-                var fieldCheck = targetFields.Where(targetField => targetField.Name == baseField.Name && targetField.FieldType.IsImplicitlyCastableTo(baseField.FieldType));
-                var propertyCheck = targetProperties.Where(targetProperty => targetProperty.Name == baseField.Name && targetProperty.PropertyType.IsImplicitlyCastableTo(baseField.FieldType));
+                var fieldCheck = sourceFields.Where(sourceField => sourceField.Name == baseField.Name && sourceField.FieldType.IsImplicitlyCastableTo(baseField.FieldType));
+                var propertyCheck = sourceProperties.Where(sourceProperty => sourceProperty.Name == baseField.Name && sourceProperty.PropertyType.IsImplicitlyCastableTo(baseField.FieldType));
 
                 if (fieldCheck.Any())
                 {
@@ -93,8 +93,8 @@ namespace Universal.Common.Reflection.Extensions
                         //Bind Collection
                         if (baseField.FieldType.IsGenericCollection())
                         {
-                            fieldCheck = targetFields.Where(x => x.Name == baseField.Name && x.FieldType.IsEnumerable());
-                            propertyCheck = targetProperties.Where(x => x.Name == baseField.Name && x.PropertyType.IsEnumerable());
+                            fieldCheck = sourceFields.Where(x => x.Name == baseField.Name && x.FieldType.IsEnumerable());
+                            propertyCheck = sourceProperties.Where(x => x.Name == baseField.Name && x.PropertyType.IsEnumerable());
 
                             if (fieldCheck.Any())
                             {
@@ -110,8 +110,8 @@ namespace Universal.Common.Reflection.Extensions
                         else if (!(baseField.FieldType.IsPrimitive) && !(baseField.FieldType.Equals(typeof(string))))
                         {
                             //Bind Object
-                            fieldCheck = targetFields.Where(x => x.Name == baseField.Name);
-                            propertyCheck = targetProperties.Where(x => x.Name == baseField.Name);
+                            fieldCheck = sourceFields.Where(x => x.Name == baseField.Name);
+                            propertyCheck = sourceProperties.Where(x => x.Name == baseField.Name);
 
                             if (fieldCheck.Any())
                             {
@@ -130,8 +130,8 @@ namespace Universal.Common.Reflection.Extensions
             {
                 // For properties the order is reversed: a source property wins over a source field
                 // of the same name.
-                var propertyCheck = targetProperties.Where(targetProperty => baseProperty.Name == targetProperty.Name && targetProperty.PropertyType.IsImplicitlyCastableTo(baseProperty.PropertyType) && baseProperty.GetIndexParameters().Count() == 0);
-                var fieldCheck = targetFields.Where(targetField => baseProperty.Name == targetField.Name && targetField.FieldType.IsImplicitlyCastableTo(baseProperty.PropertyType));
+                var propertyCheck = sourceProperties.Where(sourceProperty => baseProperty.Name == sourceProperty.Name && sourceProperty.PropertyType.IsImplicitlyCastableTo(baseProperty.PropertyType) && baseProperty.GetIndexParameters().Count() == 0);
+                var fieldCheck = sourceFields.Where(sourceField => baseProperty.Name == sourceField.Name && sourceField.FieldType.IsImplicitlyCastableTo(baseProperty.PropertyType));
 
                 if (propertyCheck.Any())
                 {
@@ -169,8 +169,8 @@ namespace Universal.Common.Reflection.Extensions
                         //Bind Collection
                         if (baseProperty.PropertyType.IsGenericCollection())
                         {
-                            propertyCheck = targetProperties.Where(x => x.Name == baseProperty.Name && x.PropertyType.IsEnumerable());
-                            fieldCheck = targetFields.Where(x => x.Name == baseProperty.Name && x.FieldType.IsEnumerable());
+                            propertyCheck = sourceProperties.Where(x => x.Name == baseProperty.Name && x.PropertyType.IsEnumerable());
+                            fieldCheck = sourceFields.Where(x => x.Name == baseProperty.Name && x.FieldType.IsEnumerable());
 
                             if (propertyCheck.Any())
                             {
@@ -183,8 +183,8 @@ namespace Universal.Common.Reflection.Extensions
                         }//Bind Object
                         else if (!(baseProperty.PropertyType.IsPrimitive) && !(baseProperty.PropertyType.Equals(typeof(string))))
                         {
-                            propertyCheck = targetProperties.Where(x => x.Name == baseProperty.Name);
-                            fieldCheck = targetFields.Where(x => x.Name == baseProperty.Name);
+                            propertyCheck = sourceProperties.Where(x => x.Name == baseProperty.Name);
+                            fieldCheck = sourceFields.Where(x => x.Name == baseProperty.Name);
 
                             if (propertyCheck.Any())
                             {

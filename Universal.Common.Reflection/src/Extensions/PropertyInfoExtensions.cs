@@ -9,13 +9,7 @@ namespace Universal.Common.Reflection.Extensions
         {
             // Matches the compiler's naming for auto-property backing fields; hand-written
             // properties get null. Only fields on the declaring type are searched.
-            var Backing_Field = PropertyInfo.DeclaringType.GetFields(BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public).SingleOrDefault(x => x.Name == "<" + PropertyInfo.Name + ">k__BackingField");
-            if (Backing_Field != null)
-            {
-                return Backing_Field;
-            }
-            else
-                return null;
+            return PropertyInfo.DeclaringType.GetFields(BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public).SingleOrDefault(x => x.Name == "<" + PropertyInfo.Name + ">k__BackingField");
         }
     }
 }

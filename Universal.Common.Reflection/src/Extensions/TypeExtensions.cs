@@ -96,13 +96,13 @@ namespace Universal.Common.Reflection.Extensions
                         queue.Enqueue(subInterface);
                     }
 
-                    var Add = subType.GetProperties(BindingFlags.FlattenHierarchy |
-                                                    BindingFlags.Public |
-                                                    BindingFlags.Instance).Where(x => !propertyInfos.Contains(x));
+                    var subTypeProperties = subType.GetProperties(BindingFlags.FlattenHierarchy |
+                                                                  BindingFlags.Public |
+                                                                  BindingFlags.Instance).Where(x => !propertyInfos.Contains(x));
 
                     // Each batch is inserted at the front, so properties of interfaces found later
                     // come before those found earlier.
-                    propertyInfos.InsertRange(0, Add);
+                    propertyInfos.InsertRange(0, subTypeProperties);
                 }
 
                 return propertyInfos.ToArray();
@@ -263,7 +263,7 @@ namespace Universal.Common.Reflection.Extensions
         {
             // Calling Add on a List<TTo> with a TFrom argument forces the runtime binder to apply
             // C#'s implicit conversion rules from TFrom to TTo.
-            var dummyArray = new List<TTo>(1);
+            var dummyList = new List<TTo>(1);
 
             // UseCompileTimeType binds the argument as TFrom rather than by its runtime value,
             // which may be null. Without it the conversion check would depend on the value passed.
@@ -275,7 +275,7 @@ namespace Universal.Common.Reflection.Extensions
             try
             {
                 // This should throw if the cast went invalid, implicitly.
-                implicitCastAttempt.Target(implicitCastAttempt, dummyArray, default);
+                implicitCastAttempt.Target(implicitCastAttempt, dummyList, default);
             }
             catch
             {

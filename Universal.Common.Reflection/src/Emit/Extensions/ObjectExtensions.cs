@@ -206,12 +206,12 @@ namespace Universal.Common.Reflection.Emit.Extensions
                 // this creates a AddXXXXEvent Method.  
                 if (objectEvent.GetAddMethod(true).IsPublic)
                 {
-                    MethodBuilder setMethodBuilder = tb.DefineMethod(
+                    MethodBuilder addMethodBuilder = tb.DefineMethod(
                     "add_" + objectEvent.Name,
                    MethodAttributes.Public | MethodAttributes.SpecialName | MethodAttributes.HideBySig | MethodAttributes.Virtual,
                    null, new Type[] { objectEvent.EventHandlerType });
 
-                    ILGenerator methodIL = setMethodBuilder.GetILGenerator();
+                    ILGenerator methodIL = addMethodBuilder.GetILGenerator();
                     methodIL.Emit(OpCodes.Ldarg_0);
                     methodIL.Emit(objectType.IsValueType ? OpCodes.Ldflda : OpCodes.Ldfld, fieldBuilder);
                     methodIL.Emit(OpCodes.Ldarg_1);
@@ -219,22 +219,22 @@ namespace Universal.Common.Reflection.Emit.Extensions
                     methodIL.EmitCall(OpCodes.Callvirt, objectEvent.GetAddMethod(), null);
                     methodIL.Emit(OpCodes.Ret);
 
-                    eventBuilder.SetAddOnMethod(setMethodBuilder);
+                    eventBuilder.SetAddOnMethod(addMethodBuilder);
 
                     if (interfaceEvent != null && interfaceEvent.GetAddMethod(true).IsPublic)
                     {
-                        tb.DefineMethodOverride(setMethodBuilder, interfaceEvent.GetAddMethod());
+                        tb.DefineMethodOverride(addMethodBuilder, interfaceEvent.GetAddMethod());
                     }
                 }
 
                 if (objectEvent.GetRemoveMethod(true).IsPublic)
                 {
-                    MethodBuilder setMethodBuilder = tb.DefineMethod(
+                    MethodBuilder removeMethodBuilder = tb.DefineMethod(
                     "remove_" + objectEvent.Name,
                    MethodAttributes.Public | MethodAttributes.SpecialName | MethodAttributes.HideBySig | MethodAttributes.Virtual,
                    null, new Type[] { objectEvent.EventHandlerType });
 
-                    ILGenerator methodIL = setMethodBuilder.GetILGenerator();
+                    ILGenerator methodIL = removeMethodBuilder.GetILGenerator();
                     methodIL.Emit(OpCodes.Ldarg_0);
                     methodIL.Emit(objectType.IsValueType ? OpCodes.Ldflda : OpCodes.Ldfld, fieldBuilder);
                     methodIL.Emit(OpCodes.Ldarg_1);
@@ -242,11 +242,11 @@ namespace Universal.Common.Reflection.Emit.Extensions
                     methodIL.EmitCall(OpCodes.Callvirt, objectEvent.GetRemoveMethod(), null);
                     methodIL.Emit(OpCodes.Ret);
 
-                    eventBuilder.SetRemoveOnMethod(setMethodBuilder);
+                    eventBuilder.SetRemoveOnMethod(removeMethodBuilder);
 
                     if (interfaceEvent != null && interfaceEvent.GetRemoveMethod(true).IsPublic)
                     {
-                        tb.DefineMethodOverride(setMethodBuilder, interfaceEvent.GetRemoveMethod());
+                        tb.DefineMethodOverride(removeMethodBuilder, interfaceEvent.GetRemoveMethod());
                     }
                 }
             }
